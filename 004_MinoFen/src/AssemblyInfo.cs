@@ -1,0 +1,42 @@
+using System.Reflection;
+using System.Resources;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+// General Information about an assembly is controlled through the following
+// set of attributes. Change these attribute values to modify the information
+// associated with an assembly.
+[assembly: AssemblyTitle("minoFen")]
+[assembly: AssemblyDescription("Receives panic or warning messages from PanicSrvc and displays them in a popup window.")]
+[assembly: AssemblyConfiguration("")]
+[assembly: AssemblyCompany("e-Panic Buttons")]
+[assembly: AssemblyProduct("minoFen")]
+[assembly: AssemblyCopyright("Copyright © 2013-2024 e-Panic Buttons Ltd")]
+[assembly: AssemblyTrademark("")]
+[assembly: AssemblyCulture("")]
+
+// Setting ComVisible to false makes the types in this assembly not visible
+// to COM components.  If you need to access a type in this assembly from
+// COM, set the ComVisible attribute to true on that type.
+[assembly: ComVisible(false)]
+
+[assembly: ThemeInfo(
+    ResourceDictionaryLocation.None, //where theme specific resource dictionaries are located
+                                     //(used if a resource is not found in the page,
+                                     // or application resource dictionaries)
+    ResourceDictionaryLocation.SourceAssembly //where the generic resource dictionary is located
+                                              //(used if a resource is not found in the page,
+                                              // app, or any theme specific resource dictionaries)
+)]
+
+// Version information for an assembly consists of the following four values:
+//
+//      Major Version
+//      Minor Version 
+//      Build Number
+//      Revision
+//
+[assembly: AssemblyVersion("9.0.1.5")]
+[assembly: AssemblyFileVersion("9.0.1.5")]
+[assembly: AssemblyInformationalVersion("9.0.1.5")]
