@@ -11,6 +11,7 @@ using System.Net.NetworkInformation;
 using RestSharp;
 using RestSharp.Serializers;
 using RestSharp.Deserializers;
+using RestSharp.Authenticators;
 using System.ServiceModel.Web;
 
 using MessageMedia;
@@ -366,7 +367,7 @@ namespace ClientService
             {
 
                 RestClient mailugclient = new RestClient();
-                mailugclient.BaseUrl = "https://api.mailgun.net/v2";
+                mailugclient.BaseUrl = new Uri("https://api.mailgun.net/v2");
                 // Mailgun uses basic auth with the literal user name "api" and the private key as
                 // the password.
                 mailugclient.Authenticator = new HttpBasicAuthenticator("api", mailgunKey);

@@ -10,8 +10,6 @@ using System.ServiceModel.Description;
 using System.Data.SqlClient;
 using System.Configuration;
 using System.Net.Mail;
-using MessageMedia.API.Model;
-using MessageMedia.API.Http;
 using RestSharp;
 
 #endregion Using Directives
