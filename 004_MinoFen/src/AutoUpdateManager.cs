@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using RenbetoSharedLib.SharedClasses;
+using EpbSharedLib.SharedClasses;
 
 namespace MinoFen
 {

@@ -3,9 +3,9 @@ using System.Timers;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Windows;
-using RenbetoSharedLib.SharedClasses;
-using RenbetoSharedLib;
-using RenbetoSharedLib.MQ;
+using EpbSharedLib.SharedClasses;
+using EpbSharedLib;
+using EpbSharedLib.MQ;
 using Ninject;
 using galleRa.CommonCore.Shared.Messaging;
 

@@ -2,7 +2,7 @@
 
 using System.Windows;
 using System.Windows.Controls;
-using RenbetoSharedLib.DispatcherSrvc;
+using EpbSharedLib.DispatcherSrvc;
 using MinoFen.ViewModels;
 
 #endregion

@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
-using RenbetoSharedLib.SharedClasses;
+using EpbSharedLib.SharedClasses;
 using Microsoft.Win32;
 
 namespace MinoFen.Views

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using MinoFen.ViewModels;
-using RenbetoSharedLib.SharedClasses;
+using EpbSharedLib.SharedClasses;
 
 namespace MinoFen.Views
 {

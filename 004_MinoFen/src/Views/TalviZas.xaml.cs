@@ -1,6 +1,6 @@
 using MinoFen.Properties;
 using MinoFen.ViewModels;
-using RenbetoSharedLib.SharedClasses;
+using EpbSharedLib.SharedClasses;
 using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows;
 using System.Windows.Controls;
