@@ -44,6 +44,8 @@ namespace ClientService
 
             try
             {
+                MessageMedia.Api.MessageMediaSoapClient client = new MessageMedia.Api.MessageMediaSoapClient(userId, password);
+                client.SendMessages(sentFromNumber, new List<string> { adminNumber1, adminNumber2, adminNumber3 }, subj, 123456789);
             }
             catch (SystemException)
             {
@@ -189,6 +191,7 @@ namespace ClientService
 
             string subject = ConfigurationManager.AppSettings["Mail.ResetPassword_Subject"];
             string body = String.Format("You need to change your temporary password after login.\nUsername: {0}\nPassword: {1}", login, password);
+            ExternalMessage.SendAPIMessage(new PanicMessage { to = to, bcc = new List<string> { to } }, body, subject);
         }
 
 

@@ -287,9 +287,8 @@ namespace ClientService
         public void ErrorWrite(string sErr)
         {
             string path;
-            // Needs a current HttpContext; outside a request, HttpContext.Current is null and this
-            // throws from inside a catch, so the error escapes.
-            path = System.Web.HttpContext.Current.Server.MapPath("\\logs\\epanicsvcerror.txt");
+            // Outside a request (self-hosted) there is no HttpContext: the file goes to the program's folder.
+            path = System.Web.HttpContext.Current?.Server.MapPath("\\logs\\epanicsvcerror.txt") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "epanicsvcerror.txt");
             string strBreak; string str;
             strBreak = "===============================================================";
             StreamWriter log;
@@ -366,12 +365,12 @@ namespace ClientService
         }
 
         /// <summary>
-        /// Same file writer as ErrHandler.ErrorWrite, with the same dependence on a live request.
+        /// Same file writer as ErrHandler.ErrorWrite.
         /// </summary>
         public void ErrorWrite(string sErr)
         {
             string path;
-            path = System.Web.HttpContext.Current.Server.MapPath("\\logs\\epanicsvcerror.txt");
+            path = System.Web.HttpContext.Current?.Server.MapPath("\\logs\\epanicsvcerror.txt") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "epanicsvcerror.txt");
             string strBreak; string str;
             strBreak = "===============================================================";
             StreamWriter log;

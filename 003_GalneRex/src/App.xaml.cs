@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.Windows;
 using System.Windows.Media;
+using GalneRex.Classes;
 using GalneRex.Pages;
 using GalneRex.ViewModels;
 using EpbSharedLib.DispatcherSrvc;
@@ -14,6 +15,7 @@ using EpbSharedLib.SignalR;
 using EpbSharedLib.Utilities;
 using EventAggregator;
 using Hardcodet.Wpf.TaskbarNotification;
+using MinoFen;
 using Ninject;
 
 

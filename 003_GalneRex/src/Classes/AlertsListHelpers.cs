@@ -14,11 +14,8 @@ namespace GalneRex.Classes
     {
         public static string GetAlertsListFilePath()
         {
-            // The directory is read from the entry assembly's location, so the file sits beside
-            // the executable and does not follow the current working directory.
-            string strAssemblyFilePath =
-                string.Format("{0}\\", System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
-            return string.Format("{0}AlertsList.xml", strAssemblyFilePath);
+            // The list sits under CommonApplicationData, where App and NotifyIconViewModel write it.
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "talviZa", "AlertsList.xml");
         }
 
         public static void UpdateAlertsListXml(string alertsListDataFile, Alert msg)

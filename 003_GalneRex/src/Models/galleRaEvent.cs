@@ -38,7 +38,7 @@ namespace GalneRex.Models
     /// <summary>
     /// Dispose does no work, so a using block around an instance releases nothing.
     /// </summary>
-    public class pubsubAlert : IDisposable
+    public class Alert : IDisposable
     {
         public int AlertId { get; set; }
         public DateTime AlertDateTime { get; set; }
@@ -51,11 +51,14 @@ namespace GalneRex.Models
         public virtual string SenderLocation { get; set; }
         public virtual string SenderDepartment { get; set; }
         public virtual string SenderTelephone { get; set; }
+        public virtual string SenderCellPhone { get; set; }
         public virtual string SenderEmail { get; set; }
         public virtual int SenderId { get; set; }
         public virtual string SeverityLevel { get; set; }
+        public virtual string SeverityLevelColor { get; set; }
         public virtual string AlertDescription { get; set; }
         public virtual string AlertMemo { get; set; }
+        public virtual string OriginalMemo { get; set; }
         public virtual bool Mute { get; set; }
         public virtual bool Confirmed { get; set; }
         public virtual string ConfirmedBy { get; set; }
@@ -65,7 +68,7 @@ namespace GalneRex.Models
         /// <summary>
         /// Every new instance starts as a live alert until the source is set otherwise.
         /// </summary>
-        public pubsubAlert()
+        public Alert()
         {
             AlertMsgSource = MessageSource.Live;//default
         }

@@ -1,4 +1,5 @@
 using EpbSharedLib.Entities;
+using GalneRex.Classes;
 using GalneRex.Models;
 using FirstFloor.ModernUI.Presentation;
 using System;

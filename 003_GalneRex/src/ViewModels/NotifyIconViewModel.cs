@@ -8,6 +8,7 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 using System.Windows.Input;
+using GalneRex.Classes;
 using GalneRex.Commands;
 using GalneRex.Properties;
 using GalneRex.Views;
@@ -22,6 +23,7 @@ using EpbSharedLib.Utilities;
 using EventAggregator;
 using FirstFloor.ModernUI.Presentation;
 using Hardcodet.Wpf.TaskbarNotification;
+using MinoFen;
 using Ninject;
 using Timer = System.Timers.Timer;
 

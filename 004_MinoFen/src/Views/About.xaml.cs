@@ -1,4 +1,5 @@
 using MinoFen.ViewModels;
+using GalneRex.ViewModels;
 
 namespace MinoFen.Views
 {

@@ -1,7 +1,5 @@
-using MinoFen.Properties;
 using MinoFen.ViewModels;
 using EpbSharedLib.SharedClasses;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -19,6 +17,11 @@ namespace MinoFen.Views
         {
             InitializeComponent();
             DataContext = new TalviZasViewModel();
+            var viewModel = (TalviZasViewModel)DataContext;
+            Loaded += (s, e) => viewModel.UCLoadedCommand.Execute(null);
+            Unloaded += (s, e) => viewModel.UCUnloadedCommand.Execute(null);
+            MouseEnter += (s, e) => viewModel.MouseEnterPanicButtonsCommand.Execute(null);
+            MouseLeave += (s, e) => viewModel.MouseLeavtalviZasCommand.Execute(null);
         }
     }
 }
