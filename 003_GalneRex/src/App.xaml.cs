@@ -52,6 +52,7 @@ namespace GalneRex
 
             var objRabbits = komponisten.Container.Get<IMQConsumer>();
             objRabbits.RaiseAlert += Consumer_RaiseAlert;
+            this.Subscribe(10009, e => objRabbits.Dispose()); // exit stops the consumer that listens
             var receiverSettings = new MachineSettings();
             // Each machine listens on its own queue, named from its MachineGuid plus the
             // "_Reciever" suffix.
@@ -133,6 +134,7 @@ namespace GalneRex
                 // This is set before the list is written, so the stored entry carries this source.
                 alert.AlertMsgSource = MessageSource.FromEmail;
                 AlertsListHelpers.UpdateAlertsListXml(alerts, alert);
+                this.Send(EventMessages.AlertsXmlFile_Updated); // the main window's grid rereads the list
                 AlertView alertView = new AlertView()
                 {
                     DataContext = new AlertViewViewModel(alert)

@@ -80,9 +80,9 @@ namespace GalneRex.ViewModels
         }
 
         int i = 1;
-        // Sorted ascending, the first ten are taken and each one is inserted at the front. With
-        // dates 1 to 15, rows 10, 9, …, 1 are shown.
-        foreach (EpbSharedLib.Entities.Alert a in allAlerts.OrderBy(s => s.AlertDateTime))
+        // Sorted ascending, the ten latest are taken and each one is inserted at the front. With
+        // dates 1 to 15, rows 15, 14, …, 6 are shown.
+        foreach (EpbSharedLib.Entities.Alert a in allAlerts.OrderBy(s => s.AlertDateTime).Skip(allAlerts.Length - 10))
         {
           if (i > 10)
             break;
