@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Linq;
+using EpbTests;
+using Xunit;
+
+namespace ClientService.Tests
+{
+    [CollectionDefinition("epbws")]
+    public class EpbwsCollection : ICollectionFixture<EpbwsFixture> { }
+
+    // In-process (settings from App.config) against the stand-in.
+    [Collection("epbws")]
+    public class DatabaseJobsTests
+    {
+        private readonly EpbwsFixture fx;
+
+        public DatabaseJobsTests(EpbwsFixture fx)
+        {
+            this.fx = fx;
+            Environment.SetEnvironmentVariable("SMS_OUTBOX", fx.SmsOutbox);
+        }
+
+        // What act appends to the SMS outbox.
+        internal static string Sent(EpbwsFixture fx, Action act)
+        {
+            long before = new FileInfo(fx.SmsOutbox).Length;
+            act();
+            return File.ReadAllText(fx.SmsOutbox).Substring((int)before);
+        }
+
+        internal static string Sms(string text, params string[] to) =>
+            string.Concat(to.Select(n => "FROM: +15550001000\nTO: " + n + "\nID: 123456789\n" + text + "\n----\n"));
+
+        internal static readonly string AlertSms = Sms("galleRa Alert\rMedical Emergency\rMedical help needed\rAnn Lee\rLoc: Front Desk\rDept: Nursing\rPhone: 555-0101\r",
+            EpbwsFixture.SmsNumber1, EpbwsFixture.SmsNumber2);
+
+        internal static readonly string AdminSms = Sms("Critical Failure Message From galleRaService ClientGuid: " + EpbwsFixture.ClientGuid,
+            "+15550009001", "+15550009002", "+15550009003");
+
+        private static AlertSender Sender(int buttonId, string userId = "1") =>
+            new AlertSender { clientGuid = EpbwsFixture.ClientGuid, userId = userId, buttonId = buttonId.ToString() };
+
+        [Fact]
+        public void SendExternalMessageTextsTheButtonsNumbersAndIsFalseWithoutReceivers()
+        {
+            var em = new ExternalMessage();
+            bool result = false;
+            Assert.Equal(AlertSms, Sent(fx, () => result = em.SendExternalMessage(Sender(1))));
+            Assert.True(result);
+            Assert.Equal("", Sent(fx, () => result = em.SendExternalMessage(Sender(2))));
+            Assert.False(result);
+        }
+
+        [Fact]
+        public void AdminAlertTextsTheThreeAdminNumbers()
+        {
+            Assert.Equal(AdminSms, Sent(fx, () => new ExternalMessage().galleRaAdminAlert(EpbwsFixture.ClientGuid)));
+        }
+
+        [Fact]
+        public void LogEventStoresTheAlertAndConfirmLogEventConfirmsTheClientsLatestEvent()
+        {
+            var lh = new LogHandler();
+            lh.LogEvent(Sender(1));
+            var ev = fx.Query("SELECT EventsId, ClientsId, AdminsId, Description, UserName, Department, UserGroup, Button FROM Events ORDER BY EventsId DESC").Rows[0];
+            Assert.Equal(new object[] { 1, 7, "Alert process triggered by Ann Lee.  Button name: Medical / Severity: High", "Ann Lee", "Nursing", "Staff", "Medical" },
+                ev.ItemArray.Skip(1));
+
+            lh.ConfirmLogEvent(new AlertSender { clientId = EpbwsFixture.ClientGuid, UserId = "2", firstname = "Bob", lastname = "Ray", buttontitle = "Medical Emergency", severity = "High" },
+                "Staff", "Security");
+            Assert.Equal(new object[] { ev[0], 2, "Confirm process triggered by Bob Ray.  Button name: Medical Emergency / Severity: High", "Bob Ray", "Security", "Staff", "Medical Emergency" },
+                fx.Query("SELECT EventsId, AdminsId, Description, UserName, Department, UserGroup, Button FROM ConfirmEvents ORDER BY ConfirmEventsId DESC").Rows[0].ItemArray);
+        }
+
+        [Fact]
+        public void LogEventOfAnUnknownUserStoresNothingAndDoesNotThrow()
+        {
+            int count = fx.Query("SELECT EventsId FROM Events").Rows.Count;
+            new LogHandler().LogEvent(Sender(1, "999"));
+            Assert.Equal(count, fx.Query("SELECT EventsId FROM Events").Rows.Count);
+        }
+
+        [Fact]
+        public void TestClientGuidAcceptsOnlyAnActiveKnownClient()
+        {
+            var dc = new DataClass();
+            Assert.True(dc.TestClientGuid(EpbwsFixture.ClientGuid));
+            Assert.False(dc.TestClientGuid(EpbwsFixture.InactiveClientGuid));
+            Assert.False(dc.TestClientGuid("99999999-9999-9999-9999-999999999999"));
+        }
+
+        [Fact]
+        public void ErrorCatchAndLogActivityStoreTheirRows()
+        {
+            new ErrHandler().ErrorCatch("tests", "epbws", "Cat", "intro-x1", "detail-x1");
+            new LogHandler().LogActivity("tests", "epbws", "Cat", "activity-x1");
+            Assert.Equal(new object[] { "tests", "1", "epbws", "Cat", "detail-x1" },
+                fx.Query("SELECT AppName, ClientsId, UserIdName, Category, MessageDetails FROM ErrorLog WHERE MessageIntro = 'intro-x1'").Rows[0].ItemArray);
+            Assert.Single(fx.Query("SELECT ActivityLogId FROM ActivityLog WHERE AppName = 'tests' AND MessageDetails = 'activity-x1'").Rows);
+        }
+    }
+}
