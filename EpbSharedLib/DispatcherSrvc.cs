@@ -47,6 +47,7 @@ namespace EpbSharedLib.DispatcherSrvc
         [DataMember] public string IconIndex { get; set; }
         [DataMember] public string HotKeyCode { get; set; }
         [DataMember] public string HotKeyModifier { get; set; }
+        [DataMember] public string Severity { get; set; }
     }
 
     /// <summary>The profile a machine's user edits, with the keys that name the machine.</summary>

@@ -26,6 +26,7 @@ namespace ClientService
         public string IconIndex { get; set; }
         public string HotKeyCode { get; set; }
         public string HotKeyModifier { get; set; }
+        public string Severity { get; set; }
     }
 
     /// <summary>

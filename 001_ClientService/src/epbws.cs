@@ -50,7 +50,8 @@ namespace ClientService
                     AlertTitle = b["ButtonTitle"].ToString(),
                     IconIndex = b["IconIndex"].ToString(),
                     HotKeyCode = b["HotKeyCode"].ToString(),
-                    HotKeyModifier = b["HotKeyModifier"].ToString()
+                    HotKeyModifier = b["HotKeyModifier"].ToString(),
+                    Severity = b["Severity"].ToString()
                 }).ToArray();
                 foreach (DataRow u in ds.Tables[0].Rows)
                 {

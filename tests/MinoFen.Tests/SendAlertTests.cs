@@ -15,7 +15,7 @@ namespace MinoFen.Tests
     public class SendAlertTests
     {
         private readonly Recorder rec = new Recorder();
-        private readonly ButtonData button = new ButtonData { ButtonId = "7", AlertTitle = "Fire" };
+        private readonly ButtonData button = new ButtonData { ButtonId = "7", AlertTitle = "Fire", Severity = "High" };
 
         private PanicButtonViewModel NewButton() => new PanicButtonViewModel(rec, rec, rec);
 
@@ -25,13 +25,13 @@ namespace MinoFen.Tests
             NewButton().SendAlert(button);
 
             var alert = Assert.Single(rec.Published);
-            Assert.Equal(new object[] { 7, "Fire", "Ann Lee", "M-1", 42, "Sales" }, new object[]
-                { alert.AlertId, alert.AlertTitle, alert.SenderName, alert.SenderMachineGuid, alert.SenderId, alert.SenderDepartment });
+            Assert.Equal(new object[] { 7, "Fire", "High", "Ann Lee", "M-1", 42, "Sales" }, new object[]
+                { alert.AlertId, alert.AlertTitle, alert.SeverityLevel, alert.SenderName, alert.SenderMachineGuid, alert.SenderId, alert.SenderDepartment });
             Assert.False(string.IsNullOrEmpty(alert.MessageGuid));
 
             var report = Assert.Single(rec.Reported);
             Assert.Equal(EventType.Alert, report.Key);
-            Assert.Equal("clientGuid=C-1,userId=42,buttonId=7,buttontitle=Fire,machinguid=M-1,firstname=Ann,lastname=Lee", report.Value);
+            Assert.Equal("clientGuid=C-1,userId=42,buttonId=7,buttontitle=Fire,machinguid=M-1,firstname=Ann,lastname=Lee,severity=High", report.Value);
             Assert.Equal("alert", rec.PushedType);
             Assert.Same(alert, rec.PushedAlert);
         }

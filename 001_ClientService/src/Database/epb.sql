@@ -144,7 +144,7 @@ BEGIN
     INNER JOIN Clients c ON c.ClientsId = m.ClientsId
     LEFT JOIN UserGroups g ON g.UserGroupsId = u.UserGroupsId
     WHERE c.ClientGuid = @clientguid AND m.MachineGuid = @machineguid;
-    SELECT b.ButtonsId, b.ButtonTitle, b.IconIndex, b.HotKeyCode, b.HotKeyModifier
+    SELECT b.ButtonsId, b.ButtonTitle, b.IconIndex, b.HotKeyCode, b.HotKeyModifier, b.Severity
     FROM UserButtons ub
     INNER JOIN Buttons b ON b.ButtonsId = ub.ButtonsId
     INNER JOIN Users u ON u.UsersId = ub.UsersId

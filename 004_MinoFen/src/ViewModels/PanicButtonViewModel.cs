@@ -146,6 +146,7 @@ namespace MinoFen.ViewModels
                 AlertGuid = Guid.NewGuid().ToString(),
                 MessageGuid = Guid.NewGuid().ToString(),
                 AlertTitle = sendButton.AlertTitle,
+                SeverityLevel = sendButton.Severity,
                 SenderName = userData.UserFirstName + " " + userData.UserLastName,
                 SenderMachineName = Environment.MachineName,
                 SenderMachineGuid = objSettings.MachineGuid,
@@ -170,7 +171,8 @@ namespace MinoFen.ViewModels
                 { "buttontitle", sendButton.AlertTitle },
                 { "machinguid", objSettings.MachineGuid },
                 { "firstname", userData.UserFirstName },
-                { "lastname", userData.UserLastName }
+                { "lastname", userData.UserLastName },
+                { "severity", sendButton.Severity }
             };
         }
     }
