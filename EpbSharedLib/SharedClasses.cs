@@ -174,7 +174,10 @@ namespace EpbSharedLib.SharedClasses
         private static readonly HttpClient Client = new HttpClient();
         private readonly ISettings settings = new MachineSettings();
 
-        /// <summary>Throws when the call fails or answers with an error status.</summary>
+        /// <summary>
+        /// A failed call or an error status is logged and gives default(T): its callers are UI
+        /// handlers (async void), where an exception would end the app.
+        /// </summary>
         public async Task<T> GetResponseFromHTTP<T>(SharedCommands.ApiMethodType method, string path, string json)
         {
             var request = new HttpRequestMessage(new HttpMethod(method.ToString().ToUpperInvariant()),
@@ -182,11 +185,19 @@ namespace EpbSharedLib.SharedClasses
             if (json != null && method != SharedCommands.ApiMethodType.Get)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            using (var response = await Client.SendAsync(request).ConfigureAwait(false))
+            try
             {
-                response.EnsureSuccessStatusCode();
-                var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return string.IsNullOrEmpty(body) ? default(T) : JsonConvert.DeserializeObject<T>(body);
+                using (var response = await Client.SendAsync(request).ConfigureAwait(false))
+                {
+                    response.EnsureSuccessStatusCode();
+                    var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    return string.IsNullOrEmpty(body) ? default(T) : JsonConvert.DeserializeObject<T>(body);
+                }
+            }
+            catch (Exception ex)
+            {
+                ELogger.Log(ex, $"ApiService {method} {path}");
+                return default(T);
             }
         }
     }
