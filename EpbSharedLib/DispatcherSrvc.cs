@@ -71,14 +71,7 @@ namespace EpbSharedLib.DispatcherSrvc
         [DataMember] public string ClientKey { get; set; }
         [DataMember] public string MachineKey { get; set; }
         [DataMember] public int Active { get; set; }
-        [DataMember] public int Delivered { get; set; }
-        [DataMember] public int Read { get; set; }
-        [DataMember] public int Source { get; set; }
         [DataMember] public string MessageText { get; set; }
-        [DataMember] public int ThreadID { get; set; }
-        [DataMember] public string AzureMessageID { get; set; }
-        [DataMember] public string AzureSessionID { get; set; }
-        [DataMember] public string ReplyTokey { get; set; }
         [DataMember] public string MessageType { get; set; }
         [DataMember] public string Label { get; set; }
     }

@@ -73,10 +73,7 @@ namespace EpbSharedLib.Enums
 
         public enum ApiMethodType
         {
-            Get,
-            Post,
-            Put,
-            Delete
+            Put
         }
     }
 

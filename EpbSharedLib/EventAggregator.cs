@@ -10,20 +10,15 @@ namespace EventAggregator
         UpdateCompleted = 10010
     }
 
-    /// <summary>What a subscriber receives: the sender and the values sent under their keys.</summary>
+    /// <summary>What a subscriber receives: the values sent under their keys.</summary>
     public class EventMessage
     {
         private readonly Dictionary<string, object> values;
 
-        public EventMessage(object sender, int id, IEnumerable<KeyValuePair<string, object>> values)
+        public EventMessage(IEnumerable<KeyValuePair<string, object>> values)
         {
-            Sender = sender;
-            Id = id;
             this.values = values.ToDictionary(kv => kv.Key, kv => kv.Value);
         }
-
-        public object Sender { get; }
-        public int Id { get; }
 
         /// <summary>Throws KeyNotFoundException for a key that was not sent, InvalidCastException for another type.</summary>
         public T GetValue<T>(string key)
@@ -64,7 +59,7 @@ namespace EventAggregator
                 targets = list.ToArray();
             }
 
-            var message = new EventMessage(sender, id, values);
+            var message = new EventMessage(values);
             foreach (var handler in targets) handler(message);
         }
 
@@ -77,18 +72,11 @@ namespace EventAggregator
 
 namespace galleRa.CommonCore.Shared.Messaging
 {
-    /// <summary>The identity of a messaging client and whether it has been asked to stop.</summary>
+    /// <summary>Made from the identity of a messaging client and whether it has been asked to stop; nothing reads them back.</summary>
     public class MessageSettings
     {
         public MessageSettings(string clientGuid, string machineGuid, bool stopRequested)
         {
-            ClientGuid = clientGuid;
-            MachineGuid = machineGuid;
-            StopRequested = stopRequested;
         }
-
-        public string ClientGuid { get; }
-        public string MachineGuid { get; }
-        public bool StopRequested { get; }
     }
 }

@@ -182,7 +182,7 @@ namespace EpbSharedLib.SharedClasses
         {
             var request = new HttpRequestMessage(new HttpMethod(method.ToString().ToUpperInvariant()),
                 settings.ApiBaseUrl.TrimEnd('/') + path);
-            if (json != null && method != SharedCommands.ApiMethodType.Get)
+            if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
             try

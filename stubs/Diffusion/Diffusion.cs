@@ -85,7 +85,6 @@ namespace PushTechnology.ClientInterface.Client.Factories
         private readonly string text;
         public JSON(string text) { this.text = text; }
         public string ToJSONString() => text;
-        public override string ToString() => text;
     }
 
     /// <summary>The topic tree and the open sessions, shared by every session of the process.</summary>

@@ -55,24 +55,16 @@ namespace FirstFloor.ModernUI.Windows
 
 namespace FirstFloor.ModernUI.Windows.Navigation
 {
-    public enum NavigationType { New, Refresh }
-
     public class FragmentNavigationEventArgs : EventArgs
     {
-        public string Fragment { get; set; }
     }
 
     public class NavigationEventArgs : EventArgs
     {
-        public Uri Source { get; set; }
-        public object Content { get; set; }
-        public NavigationType NavigationType { get; set; }
     }
 
     public class NavigatingCancelEventArgs : CancelEventArgs
     {
-        public Uri Source { get; set; }
-        public NavigationType NavigationType { get; set; }
     }
 }
 
@@ -80,7 +72,7 @@ namespace FirstFloor.ModernUI.Windows.Controls
 {
     /// <summary>
     /// A window whose content is the page named by ContentSource. Setting ContentSource asks the
-    /// current page whether it may be left, loads the new page (query and fragment cut off) and
+    /// current page whether it may be left, loads the new page (query cut off) and
     /// tells both pages of the change; a refused navigation puts the old source back.
     /// </summary>
     public class ModernWindow : Window
@@ -111,11 +103,10 @@ namespace FirstFloor.ModernUI.Windows.Controls
             if (reverting)
                 return;
 
-            var navigationType = oldSource == newSource ? NavigationType.Refresh : NavigationType.New;
             var oldContent = AsContent(Content);
             if (oldContent != null)
             {
-                var cancelArgs = new NavigatingCancelEventArgs { Source = newSource, NavigationType = navigationType };
+                var cancelArgs = new NavigatingCancelEventArgs();
                 oldContent.OnNavigatingFrom(cancelArgs);
                 if (cancelArgs.Cancel)
                 {
@@ -128,16 +119,9 @@ namespace FirstFloor.ModernUI.Windows.Controls
             }
 
             object page = null;
-            string fragment = null;
             if (newSource != null)
             {
                 var text = newSource.OriginalString;
-                var hash = text.IndexOf('#');
-                if (hash >= 0)
-                {
-                    fragment = text.Substring(hash + 1);
-                    text = text.Substring(0, hash);
-                }
                 var query = text.IndexOf('?');
                 if (query >= 0)
                     text = text.Substring(0, query);
@@ -151,13 +135,11 @@ namespace FirstFloor.ModernUI.Windows.Controls
                 }
             }
 
-            var args = new NavigationEventArgs { Source = newSource, Content = page, NavigationType = navigationType };
+            var args = new NavigationEventArgs();
             oldContent?.OnNavigatedFrom(args);
             Content = page;
             var newContent = AsContent(page);
             newContent?.OnNavigatedTo(args);
-            if (fragment != null)
-                newContent?.OnFragmentNavigation(new FragmentNavigationEventArgs { Fragment = fragment });
         }
     }
 

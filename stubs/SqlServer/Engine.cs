@@ -13,10 +13,10 @@ namespace SqlServerStandIn
 {
     class SqlErr : Exception { public int Number; public SqlErr(int n, string m) : base(m) { Number = n; } }
 
-    class Column { public string Name; public char Type; } // b bit, i int, l bigint, d datetime, f float, s nvarchar
+    class Column { public string Name; public char Type; } // b bit, i int, l bigint, d datetime, s nvarchar
     class Result { public Column[] Cols; public List<object[]> Rows; public int Cmd; public long Count; }
     class Tok { public char K; public string T; } // K: w space/comment, s string, i identifier/@name, n number, p punctuation
-    class Param { public string Name, Type; public object Def; public bool HasDef; }
+    class Param { public string Name, Type; }
     class Proc { public string Name; public List<Param> Params = new List<Param>(); public List<List<Tok>> Body; }
 
     class Engine
@@ -67,7 +67,7 @@ namespace SqlServerStandIn
             return parts.Where(p => p.Any(t => t.K != 'w')).ToList();
         }
 
-        // T-SQL to SQLite, only where the subset differs: N'..' literals, dbo. prefixes, (MAX) sizes.
+        // T-SQL to SQLite, only where the subset differs: N'..' literals, (MAX) sizes.
         static string Translate(List<Tok> toks)
         {
             var sb = new StringBuilder();
@@ -75,7 +75,6 @@ namespace SqlServerStandIn
             {
                 var t = toks[i];
                 if (t.K == 's' && char.ToUpperInvariant(t.T[0]) == 'N') sb.Append(t.T.Substring(1));
-                else if (t.K == 'i' && Unquote(t.T).Equals("dbo", StringComparison.OrdinalIgnoreCase) && i + 1 < toks.Count && toks[i + 1].T == ".") i++;
                 else if (t.T == "(" && i + 2 < toks.Count && Is(toks[i + 1], "MAX") && toks[i + 2].T == ")") i += 2;
                 else sb.Append(t.T);
             }
@@ -89,7 +88,7 @@ namespace SqlServerStandIn
             {
                 var toks = Tokenize(batch);
                 var sig = Sig(toks);
-                if (sig.Count > 1 && Is(sig[0], "CREATE") && (Is(sig[1], "PROC") || Is(sig[1], "PROCEDURE") || Is(sig[1], "OR")))
+                if (sig.Count > 1 && Is(sig[0], "CREATE") && (Is(sig[1], "PROC") || Is(sig[1], "PROCEDURE")))
                     DefineProc(toks, sig);
                 else
                     foreach (var st in Split(toks, ";")) Statement(st, prms, res);
@@ -104,7 +103,7 @@ namespace SqlServerStandIn
                 var named = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase); var pos = new List<object>();
                 for (int i = 0; i < names.Count; i++)
                     if (names[i] == "") pos.Add(values[i]); else named[At(names[i])] = values[i];
-                Call(Unquote(name.Split('.').Last()), pos, named, res);
+                Call(Unquote(name), pos, named, res);
             }
         }
 
@@ -112,7 +111,7 @@ namespace SqlServerStandIn
         {
             var sig = Sig(st);
             string w0 = sig[0].T.ToUpperInvariant();
-            if (w0 == "SET" || w0 == "USE") return;
+            if (w0 == "SET") return;
             int at = w0 == "EXEC" || w0 == "EXECUTE" ? 1 : sig[0].K == 'i' && procs.ContainsKey(Unquote(sig[0].T)) ? 0 : -1;
             if (at >= 0) { Exec(sig, at, prms, res); return; }
             string sql = sig.Count > 1 && w0 == "CREATE" && Is(sig[1], "TABLE") ? CreateTable(st) : Translate(st);
@@ -147,7 +146,7 @@ namespace SqlServerStandIn
             {
                 string decl = r.GetDataTypeName(i).ToUpperInvariant();
                 char t = decl.Contains("BIT") ? 'b' : decl.Contains("BIGINT") ? 'l' : decl.Contains("INT") ? 'i' : decl.Contains("DATE") ? 'd'
-                    : decl.Contains("CHAR") || decl.Contains("TEXT") ? 's' : decl.Contains("REAL") || decl.Contains("FLOA") || decl.Contains("DEC") || decl.Contains("NUM") ? 'f' : '?';
+                    : decl.Contains("CHAR") ? 's' : '?';
                 if (decl == "INTEGER") // an IDENTITY column: its declared INT or BIGINT
                 {
                     schema = schema ?? r.GetSchemaTable();
@@ -169,7 +168,7 @@ namespace SqlServerStandIn
                 if (cols[i].Type == '?')
                 {
                     var v = vals.FirstOrDefault();
-                    cols[i].Type = v is bool ? 'b' : v is DateTime ? 'd' : v is double || v is float || v is decimal ? 'f' : v is long || v is int ? 'i' : 's';
+                    cols[i].Type = v is bool ? 'b' : v is DateTime ? 'd' : v is long || v is int ? 'i' : 's';
                 }
                 if (cols[i].Type == 'i' && vals.Any(v => v is long n && (n > int.MaxValue || n < int.MinValue))) cols[i].Type = 'l';
             }
@@ -186,8 +185,6 @@ namespace SqlServerStandIn
             foreach (var def in Split(st.GetRange(open + 1, close - open - 1), ","))
             {
                 var sig = Sig(def);
-                string w = sig[0].T.ToUpperInvariant();
-                if (w == "CONSTRAINT" || w == "PRIMARY" || w == "UNIQUE" || w == "FOREIGN" || w == "CHECK") { defs.Add(Translate(def)); continue; }
                 int i = 2;
                 string type = sig[1].T.ToUpperInvariant();
                 if (i < sig.Count && sig[i].T == "(")
@@ -208,19 +205,18 @@ namespace SqlServerStandIn
                     else rest.AddRange(Tokenize("PRIMARY KEY AUTOINCREMENT").Where(t => t.K != 'w'));
                     type = "INTEGER";
                 }
-                if (type.Contains("CHAR") || type.Contains("TEXT")) type += " COLLATE NOCASE";
+                if (type.Contains("CHAR")) type += " COLLATE NOCASE";
                 defs.Add(sig[0].T + " " + type + " " + Translate(rest.SelectMany(t => new[] { t, new Tok { K = 'w', T = " " } }).ToList()));
             }
             return Translate(head) + "(" + string.Join(", ", defs) + ")";
         }
 
-        // CREATE PROCEDURE Name @p TYPE [= default], ... AS [BEGIN] stmt; ... [END]
+        // CREATE PROCEDURE Name @p TYPE, ... AS [BEGIN] stmt; ... [END]
         void DefineProc(List<Tok> toks, List<Tok> sig)
         {
             int i = sig.FindIndex(t => Is(t, "PROC") || Is(t, "PROCEDURE")) + 1;
-            var p = new Proc { Name = Unquote(sig[i].T) };
-            for (i++; i + 1 < sig.Count && sig[i].T == "."; i += 2) p.Name = Unquote(sig[i + 1].T);
-            Func<Tok, int, bool> stop = (t, depth) => depth == 0 && (t.T == "," || t.T == "=" || t.T == ")" || Is(t, "AS") || Is(t, "OUTPUT") || Is(t, "OUT"));
+            var p = new Proc { Name = Unquote(sig[i++].T) };
+            Func<Tok, int, bool> stop = (t, depth) => depth == 0 && (t.T == "," || t.T == ")" || Is(t, "AS"));
             while (i < sig.Count && !Is(sig[i], "AS"))
             {
                 if (!sig[i].T.StartsWith("@")) { i++; continue; }
@@ -232,12 +228,6 @@ namespace SqlServerStandIn
                     type.Append(sig[i].T);
                 }
                 prm.Type = type.ToString().ToUpperInvariant();
-                if (i < sig.Count && sig[i].T == "=")
-                {
-                    var lit = new List<Tok>();
-                    for (i++; i < sig.Count && !stop(sig[i], 0); i++) lit.Add(sig[i]);
-                    prm.Def = Literal(lit, null); prm.HasDef = true;
-                }
                 p.Params.Add(prm);
             }
             if (i >= sig.Count) throw new SqlErr(102, "Incorrect syntax near '" + p.Name + "': AS expected.");
@@ -250,19 +240,11 @@ namespace SqlServerStandIn
             procs[p.Name] = p;
         }
 
-        // exec Proc arg, @p = arg, ...: arguments are literals or the batch's @parameters.
+        // exec Proc @a, @b, ...: the arguments are the batch's @parameters, in the procedure's order.
         void Exec(List<Tok> sig, int at, Dictionary<string, object> prms, List<Result> res)
         {
-            string name = Unquote(sig[at].T);
-            for (at++; at + 1 < sig.Count && sig[at].T == "."; at += 2) name = Unquote(sig[at + 1].T);
-            var pos = new List<object>(); var named = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            foreach (var arg in Split(sig.Skip(at).ToList(), ","))
-            {
-                if (Is(arg.Last(), "OUTPUT") || Is(arg.Last(), "OUT")) arg.RemoveAt(arg.Count - 1);
-                if (arg.Count > 2 && arg[0].T.StartsWith("@") && arg[1].T == "=") named[arg[0].T] = Literal(arg.Skip(2).ToList(), prms);
-                else pos.Add(Literal(arg, prms));
-            }
-            Call(name, pos, named, res);
+            var pos = Split(sig.Skip(at + 1).ToList(), ",").Select(arg => Argument(arg, prms)).ToList();
+            Call(Unquote(sig[at].T), pos, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), res);
         }
 
         void Call(string name, List<object> pos, Dictionary<string, object> named, List<Result> res)
@@ -279,25 +261,18 @@ namespace SqlServerStandIn
                 var prm = p.Params[k]; object v;
                 if (k < pos.Count) v = pos[k];
                 else if (!named.TryGetValue(prm.Name, out v))
-                {
-                    if (!prm.HasDef) throw new SqlErr(201, "Procedure or function '" + name + "' expects parameter '" + prm.Name + "', which was not supplied.");
-                    v = prm.Def;
-                }
+                    throw new SqlErr(201, "Procedure or function '" + name + "' expects parameter '" + prm.Name + "', which was not supplied.");
                 local[prm.Name] = Convert(v, prm.Type);
             }
             foreach (var st in p.Body) Statement(st, local, res);
         }
 
-        static object Literal(List<Tok> ts, Dictionary<string, object> prms)
+        static object Argument(List<Tok> ts, Dictionary<string, object> prms)
         {
-            var t = ts.Count == 2 && ts[0].T == "-" && ts[1].K == 'n' ? new Tok { K = 'n', T = "-" + ts[1].T } : ts.Count == 1 ? ts[0] : null;
-            if (t != null && t.K == 's') { var s = t.T.Substring(char.ToUpperInvariant(t.T[0]) == 'N' ? 1 : 0); return s.Substring(1, s.Length - 2).Replace("''", "'"); }
-            if (t != null && t.K == 'n') return t.T.Contains(".") ? (object)double.Parse(t.T, Inv) : long.Parse(t.T, Inv);
-            if (t != null && Is(t, "NULL")) return null;
-            if (t != null && t.T.StartsWith("@") && prms != null)
+            if (ts.Count == 1 && ts[0].T.StartsWith("@"))
             {
                 object v;
-                if (!prms.TryGetValue(t.T, out v)) throw new SqlErr(137, "Must declare the scalar variable \"" + t.T + "\".");
+                if (!prms.TryGetValue(ts[0].T, out v)) throw new SqlErr(137, "Must declare the scalar variable \"" + ts[0].T + "\".");
                 return v;
             }
             throw new SqlErr(102, "Incorrect syntax near '" + string.Concat(ts.Select(x => x.T)) + "'.");
@@ -309,7 +284,7 @@ namespace SqlServerStandIn
             if (v == null) return null;
             try
             {
-                if (type.Contains("CHAR") || type.Contains("TEXT")) return ToText(v);
+                if (type.Contains("CHAR")) return ToText(v);
                 if (type.Contains("BIT"))
                 {
                     var s = v as string;
@@ -321,7 +296,6 @@ namespace SqlServerStandIn
                 }
                 if (type.Contains("INT")) return v is string s2 ? long.Parse(s2.Trim(), Inv) : System.Convert.ToInt64(v, Inv);
                 if (type.Contains("DATE")) return v is DateTime ? v : DateTime.Parse(ToText(v), Inv);
-                if (type.Contains("FLOAT") || type.Contains("REAL") || type.Contains("DEC") || type.Contains("NUM")) return System.Convert.ToDouble(v, Inv);
                 return v;
             }
             catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
@@ -337,6 +311,6 @@ namespace SqlServerStandIn
             v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv) : v is bool b ? (b ? "1" : "0") : System.Convert.ToString(v, Inv);
 
         static object ToSqlite(object v) =>
-            v == null ? DBNull.Value : v is bool b ? (object)(b ? 1L : 0L) : v is DateTime ? ToText(v) : v is decimal || v is float ? System.Convert.ToDouble(v) : v;
+            v == null ? DBNull.Value : v is bool b ? (object)(b ? 1L : 0L) : v is DateTime ? ToText(v) : v;
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for SQL Server, for this project's tests and tries only (SQL Server can't be had here).
 // It speaks TDS 7.4 on 127.0.0.1 to System.Data.SqlClient (PRELOGIN answered "encryption not
 // supported", LOGIN7 with any user), keeps its tables in SQLite (Mono.Data.Sqlite), loads the
-// tables and stored procedures of the schema file(s) at start and runs the T-SQL subset that
-// CONVENTIONS.md fixes: SQL batches, sp_executesql and stored procedure calls by name.
+// tables and stored procedures of the schema file at start and runs the T-SQL subset that file
+// and its callers use: SQL batches, sp_executesql and stored procedure calls by name.
 // Usage: SqlServerStandIn.exe --port 14330 --schema epb.sql --db /tmp/epb.db
 using System;
 using System.Collections.Generic;
@@ -21,21 +21,21 @@ namespace SqlServerStandIn
         {
             int port = 14330;
             string db = Path.Combine(Path.GetTempPath(), "sqlserver-standin.db");
-            var schemas = new List<string>();
+            string schema = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 else if (args[i] == "--db") db = args[i + 1];
-                else if (args[i] == "--schema") schemas.Add(args[i + 1]);
+                else if (args[i] == "--schema") schema = args[i + 1];
             }
             var engine = new Engine(db);
-            foreach (var file in schemas)
-                foreach (var batch in Engine.SplitGo(File.ReadAllText(file)))
+            if (schema != null)
+                foreach (var batch in Engine.SplitGo(File.ReadAllText(schema)))
                 {
                     try { engine.Execute(batch, new Dictionary<string, object>(), new List<Result>()); }
                     catch (Exception e)
                     {
-                        Console.Error.WriteLine("Schema " + file + ": " + e.Message + "\n" + batch);
+                        Console.Error.WriteLine("Schema " + schema + ": " + e.Message + "\n" + batch);
                         return 1;
                     }
                 }
@@ -114,7 +114,6 @@ namespace SqlServerStandIn
                         else if (type == 0x10) Login(msg, w);
                         else if (type == 1) Batch(msg, w);
                         else if (type == 3) Rpc(msg, w);
-                        else if (type == 6) w.Done(0xFD, 0x20, 0, 0); // attention: acknowledge
                         else throw new SqlErr(40000, "Packet type " + type + " is not supported by the stand-in.");
                     }
                     catch (Exception e)
@@ -264,7 +263,6 @@ namespace SqlServerStandIn
                     case 'i': w.B(0x26); w.B(4); break;
                     case 'l': w.B(0x26); w.B(8); break;
                     case 'd': w.B(0x6F); w.B(8); break;
-                    case 'f': w.B(0x6D); w.B(8); break;
                     default: w.B(0xE7); w.U2(0xFFFF); w.Bytes(W.Collation); break; // NVARCHAR(MAX)
                 }
                 w.BVar(c.Name);
@@ -281,7 +279,6 @@ namespace SqlServerStandIn
                         case 'b': w.B(1); w.B(Engine.ToBool(v) ? 1 : 0); break;
                         case 'i': w.B(4); w.I4(checked((int)Convert.ToInt64(v, CultureInfo.InvariantCulture))); break;
                         case 'l': w.B(8); w.I8(Convert.ToInt64(v, CultureInfo.InvariantCulture)); break;
-                        case 'f': w.B(8); w.Bytes(BitConverter.GetBytes(Convert.ToDouble(v, CultureInfo.InvariantCulture))); break;
                         case 'd':
                             var d = v is DateTime dt ? dt : DateTime.Parse(v.ToString(), CultureInfo.InvariantCulture);
                             w.B(8); w.I4((d.Date - Base1900).Days);
@@ -302,47 +299,21 @@ namespace SqlServerStandIn
             int t = r.B();
             switch (t)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24: // INTN BITN FLTN DATETIMN GUID
+                case 0x26: case 0x68: case 0x6F: // INTN BITN DATETIMN
                     {
                         r.B(); int n = r.B();
                         if (n == 0) return null;
                         var b = r.Bytes(n);
                         if (t == 0x68) return b[0] != 0;
-                        if (t == 0x24) return new Guid(b).ToString();
-                        if (t == 0x6D) return n == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                        if (t == 0x6F)
-                            return n == 4 ? Base1900.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                                : Base1900.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
+                        if (t == 0x6F) return Base1900.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
                         return n == 1 ? b[0] : n == 2 ? BitConverter.ToInt16(b, 0) : n == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
                     }
-                case 0x6A: case 0x6C: // DECIMALN NUMERICN
+                case 0xE7: case 0xA7: // NVARCHAR VARCHAR
                     {
-                        r.B(); r.B(); int scale = r.B(); int n = r.B();
-                        if (n == 0) return null;
-                        int sign = r.B(); var b = r.Bytes(n - 1);
-                        decimal v = 0;
-                        for (int i = b.Length - 1; i >= 0; i--) v = v * 256 + b[i];
-                        for (int i = 0; i < scale; i++) v /= 10;
-                        return sign == 1 ? v : -v;
-                    }
-                case 0x28: case 0x2A: // DATEN DATETIME2N
-                    {
-                        int scale = t == 0x2A ? r.B() : 0; int n = r.B();
-                        if (n == 0) return null;
-                        var b = r.Bytes(n);
-                        long time = 0;
-                        for (int i = n - 4; i >= 0; i--) time = time * 256 + b[i];
-                        for (int i = scale; i < 7; i++) time *= 10;
-                        int days = b[n - 3] | (b[n - 2] << 8) | (b[n - 1] << 16);
-                        return new DateTime(1, 1, 1).AddDays(days).AddTicks(t == 0x2A ? time : 0);
-                    }
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD: case 0x63: case 0x23:
-                    {
-                        bool text = t != 0xA5 && t != 0xAD, uni = t == 0xE7 || t == 0xEF || t == 0x63, longLen = t == 0x63 || t == 0x23;
-                        int max = longLen ? r.I4() : r.U2();
-                        if (text) r.Bytes(5);
+                        int max = r.U2();
+                        r.Bytes(5); // collation
                         byte[] data;
-                        if (max == 0xFFFF && !longLen)
+                        if (max == 0xFFFF)
                         {
                             if (r.I8() == -1) return null;
                             var ms = new MemoryStream();
@@ -351,12 +322,11 @@ namespace SqlServerStandIn
                         }
                         else
                         {
-                            int n = longLen ? r.I4() : r.U2();
-                            if (n == -1 || (!longLen && n == 0xFFFF)) return null;
+                            int n = r.U2();
+                            if (n == 0xFFFF) return null;
                             data = r.Bytes(n);
                         }
-                        if (!text) return data;
-                        return uni ? Encoding.Unicode.GetString(data) : Encoding.GetEncoding(1252).GetString(data);
+                        return t == 0xE7 ? Encoding.Unicode.GetString(data) : Encoding.GetEncoding(1252).GetString(data);
                     }
                 default:
                     throw new SqlErr(40000, "Parameter type 0x" + t.ToString("X2") + " is not supported by the stand-in.");

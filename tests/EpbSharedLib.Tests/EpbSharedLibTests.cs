@@ -136,8 +136,9 @@ namespace EpbSharedLib.Tests
         [Fact]
         public void ReportEventConfirmStoresTheConfirmRow()
         {
-            fx.Sql("INSERT INTO Events (ClientsId, AdminsId, Description) VALUES (1, 7, 'Alert process triggered by Ann Lee.')");
-            var eventId = fx.Query("SELECT MAX(EventsId) AS Id FROM Events").Rows[0]["Id"].ToString();
+            fx.Sql("INSERT INTO Events (ClientsId, AdminsId, Description) VALUES (@client, @admin, @description)",
+                "@client", EpbwsFixture.ClientId, "@admin", 7, "@description", "Alert process triggered by Ann Lee.");
+            var eventId = fx.Query("SELECT MAX(EventsId) AS Id FROM Events").Rows[0]["Id"];
             // The keys of GalneRex's receipt confirmation (NotifyIconViewModel.SendConfirmToServer).
             var dictEvent = new Dictionary<string, string>
             {
@@ -149,7 +150,7 @@ namespace EpbSharedLib.Tests
 
             Assert.True(Proxy(EpbwsFixture.MachineGuid2).ReportEvent(EventType.Confirm, dictEvent.ToCsv()));
 
-            var rows = fx.Query("SELECT * FROM ConfirmEvents WHERE EventsId = " + eventId).Rows;
+            var rows = fx.Query("SELECT * FROM ConfirmEvents WHERE EventsId = @id", "@id", eventId).Rows;
             Assert.Equal(1, rows.Count);
             Assert.Equal("Confirm process triggered by Bob Ray.  Button name: Medical Emergency / Severity: HIGH", rows[0]["Description"]);
             Assert.Equal("Bob Ray", rows[0]["UserName"]);

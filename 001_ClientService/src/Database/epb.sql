@@ -1,6 +1,6 @@
 -- Schema of ClientService's databases: the epb tables and procedures (connectionString) and the
 -- SQL message queue (connectionStringSQLMessaging, tables MQ*). T-SQL kept to the subset that the
--- SQL Server stand-in also runs (see CONVENTIONS): batches split by GO, values as parameters.
+-- SQL Server stand-in also runs: batches split by GO, values as parameters.
 
 CREATE TABLE Clients (ClientsId INT IDENTITY(1,1) PRIMARY KEY, ClientGuid NVARCHAR(50) NOT NULL, ClientName NVARCHAR(100) NULL, AdminsId INT NULL, Active BIT NOT NULL DEFAULT 1)
 GO
