@@ -30,6 +30,7 @@ namespace ClientService
         private static string sentToNumber = ConfigurationManager.AppSettings.Get("SentToNumber");
         private static string mailgunKey = System.Configuration.ConfigurationManager.AppSettings["MailGunPriKey"];
         private static string mailgunDomain = System.Configuration.ConfigurationManager.AppSettings["MailGunDomain"];
+        private static string mailgunUrl = System.Configuration.ConfigurationManager.AppSettings["MailGunUrl"] ?? "https://api.mailgun.net/v3";
 
 
         public void galleRaAdminAlert(string clientGuid) 
@@ -370,7 +371,7 @@ namespace ClientService
             {
 
                 RestClient mailugclient = new RestClient();
-                mailugclient.BaseUrl = new Uri("https://api.mailgun.net/v2");
+                mailugclient.BaseUrl = new Uri(mailgunUrl);
                 // Mailgun uses basic auth with the literal user name "api" and the private key as
                 // the password.
                 mailugclient.Authenticator = new HttpBasicAuthenticator("api", mailgunKey);
@@ -378,7 +379,7 @@ namespace ClientService
                 // This fills the {domain} placeholder in the resource below, so the configured
                 // domain picks which Mailgun domain sends the mail.
                 request.AddParameter("domain", mailgunDomain, ParameterType.UrlSegment);
-                request.Resource = "https://api.mailgun.net/v3/{domain}/messages";
+                request.Resource = "{domain}/messages";
                 request.AddParameter("from", "galleRa Button Alert <alert@alerts.example>");                
                 request.AddParameter("to", "alert@alerts.example");
 

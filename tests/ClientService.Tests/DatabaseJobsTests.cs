@@ -21,13 +21,15 @@ namespace ClientService.Tests
             Environment.SetEnvironmentVariable("SMS_OUTBOX", fx.SmsOutbox);
         }
 
-        // What act appends to the SMS outbox.
-        internal static string Sent(EpbwsFixture fx, Action act)
+        // What act appends to the file: the SMS outbox, or the Mailgun stand-in's mailbox.
+        internal static string Appended(string file, Action act)
         {
-            long before = new FileInfo(fx.SmsOutbox).Length;
+            long before = new FileInfo(file).Length;
             act();
-            return File.ReadAllText(fx.SmsOutbox).Substring((int)before);
+            return File.ReadAllText(file).Substring((int)before);
         }
+
+        internal static string Sent(EpbwsFixture fx, Action act) => Appended(fx.SmsOutbox, act);
 
         internal static string Sms(string text, params string[] to) =>
             string.Concat(to.Select(n => "FROM: +15550001000\nTO: " + n + "\nID: 123456789\n" + text + "\n----\n"));
@@ -42,35 +44,11 @@ namespace ClientService.Tests
             new AlertSender { clientGuid = EpbwsFixture.ClientGuid, userId = userId, buttonId = buttonId.ToString() };
 
         [Fact]
-        public void SendExternalMessageTextsTheButtonsNumbersAndIsFalseWithoutReceivers()
+        public void ResetPasswordEmailGoesToTheAddressWithTheLogin()
         {
-            var em = new ExternalMessage();
-            bool result = false;
-            Assert.Equal(AlertSms, Sent(fx, () => result = em.SendExternalMessage(Sender(1))));
-            Assert.True(result);
-            Assert.Equal("", Sent(fx, () => result = em.SendExternalMessage(Sender(2))));
-            Assert.False(result);
-        }
-
-        [Fact]
-        public void AdminAlertTextsTheThreeAdminNumbers()
-        {
-            Assert.Equal(AdminSms, Sent(fx, () => new ExternalMessage().galleRaAdminAlert(EpbwsFixture.ClientGuid)));
-        }
-
-        [Fact]
-        public void LogEventStoresTheAlertAndConfirmLogEventConfirmsTheClientsLatestEvent()
-        {
-            var lh = new LogHandler();
-            lh.LogEvent(Sender(1));
-            var ev = fx.Query("SELECT EventsId, ClientsId, AdminsId, Description, UserName, Department, UserGroup, Button FROM Events ORDER BY EventsId DESC").Rows[0];
-            Assert.Equal(new object[] { 1, 7, "Alert process triggered by Ann Lee.  Button name: Medical / Severity: High", "Ann Lee", "Nursing", "Staff", "Medical" },
-                ev.ItemArray.Skip(1));
-
-            lh.ConfirmLogEvent(new AlertSender { clientId = EpbwsFixture.ClientGuid, UserId = "2", firstname = "Bob", lastname = "Ray", buttontitle = "Medical Emergency", severity = "High" },
-                "Staff", "Security");
-            Assert.Equal(new object[] { ev[0], 2, "Confirm process triggered by Bob Ray.  Button name: Medical Emergency / Severity: High", "Bob Ray", "Security", "Staff", "Medical Emergency" },
-                fx.Query("SELECT EventsId, AdminsId, Description, UserName, Department, UserGroup, Button FROM ConfirmEvents ORDER BY ConfirmEventsId DESC").Rows[0].ItemArray);
+            string mail = Appended(fx.Mailbox, () => new ExternalMessage().SendResetPasswordEmail("cy@client.example", "cy.moe", "Temp-123"));
+            Assert.Contains("\nBCC: cy@client.example\nSUBJECT: galleRa password reset\n", mail);
+            Assert.Contains("Username: cy.moe", mail);
         }
 
         [Fact]
@@ -96,8 +74,8 @@ namespace ClientService.Tests
             new ErrHandler().ErrorCatch("tests", "epbws", "Cat", "intro-x1", "detail-x1");
             new LogHandler().LogActivity("tests", "epbws", "Cat", "activity-x1");
             Assert.Equal(new object[] { "tests", "1", "epbws", "Cat", "detail-x1" },
-                fx.Query("SELECT AppName, ClientsId, UserIdName, Category, MessageDetails FROM ErrorLog WHERE MessageIntro = 'intro-x1'").Rows[0].ItemArray);
-            Assert.Single(fx.Query("SELECT ActivityLogId FROM ActivityLog WHERE AppName = 'tests' AND MessageDetails = 'activity-x1'").Rows);
+                fx.Query("SELECT AppName, ClientsId, UserIdName, Category, MessageDetails FROM ErrorLog WHERE MessageIntro = @intro", "@intro", "intro-x1").Rows[0].ItemArray);
+            Assert.Single(fx.Query("SELECT ActivityLogId FROM ActivityLog WHERE AppName = @app AND MessageDetails = @details", "@app", "tests", "@details", "activity-x1").Rows);
         }
     }
 }

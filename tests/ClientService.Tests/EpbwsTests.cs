@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using EpbTests;
 using Xunit;
 using static ClientService.Tests.DatabaseJobsTests;
@@ -43,11 +44,16 @@ namespace ClientService.Tests
         public void EventProcessAlertLogsAndTextsOrAlertsTheAdminsAndConfirmLogsTheConfirmation()
         {
             string alert = "clientGuid=" + EpbwsFixture.ClientGuid + ",userId=1,machinguid=" + EpbwsFixture.MachineGuid1 + ",buttonId=";
-            Assert.Equal(AlertSms, Sent(fx, () => Assert.True(ws.EventProcess((int)EventType.Alert, alert + "1"))));
+            string mail = null;
+            Assert.Equal(AlertSms, Sent(fx, () => mail = Appended(fx.Mailbox, () => Assert.True(ws.EventProcess((int)EventType.Alert, alert + "1")))));
+            // One email, its receivers as bcc and the button in the subject.
+            Assert.Matches("^ID: <\\w+@alerts.example>\nDOMAIN: alerts.example\nFROM: galleRa Button Alert <alert@alerts.example>\nTO: alert@alerts.example\n"
+                + "BCC: " + EpbwsFixture.ButtonEmail + "\nSUBJECT: Medical\nMedical help needed .*\n \r\nAnn Lee has pressed the Medical button!", mail);
+            Assert.Single(Regex.Matches(mail, "\n----\n"));
             var ev = fx.Query("SELECT EventsId, Description FROM Events ORDER BY EventsId DESC").Rows[0];
             Assert.Equal("Alert process triggered by Ann Lee.  Button name: Medical / Severity: High", ev[1]);
             // A button without SMS or email receivers alerts the admins instead.
-            Assert.Equal(AdminSms, Sent(fx, () => ws.EventProcess((int)EventType.Alert, alert + "2")));
+            Assert.Equal("", Appended(fx.Mailbox, () => Assert.Equal(AdminSms, Sent(fx, () => ws.EventProcess((int)EventType.Alert, alert + "2")))));
 
             Assert.True(ws.EventProcess((int)EventType.Confirm, "clientId=" + EpbwsFixture.ClientGuid + ",buttontitle=Medical Emergency,machinguid="
                 + EpbwsFixture.MachineGuid2 + ",firstname=Bob,lastname=Ray,UserId=2,severity=High,GroupName=Staff,Location=Lobby,Department=Security"));

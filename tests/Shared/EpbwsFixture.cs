@@ -1,6 +1,7 @@
 // Test fixture linked into the test projects: starts the SQL Server stand-in (fresh database from
-// 001_ClientService/src/Database/epb.sql, then tests/Shared/seed.sql) and the epbws host as mono
-// processes from their bin/Debug/net48 folders, and ends both. The keys are those of seed.sql.
+// 001_ClientService/src/Database/epb.sql, then tests/Shared/seed.sql), the Mailgun stand-in and the
+// epbws host as mono processes from their bin/Debug/net48 folders, and ends all three. The keys are
+// those of seed.sql.
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -27,8 +28,9 @@ namespace EpbTests
         public const string SmsNumber1 = "+15550000001", SmsNumber2 = "+15550000002", ButtonEmail = "guard@client.example";
 
         public string SmsOutbox { get; } = Path.GetTempFileName();
+        public string Mailbox { get; } = Path.GetTempFileName();
         private readonly string dbFile = Path.Combine(Path.GetTempPath(), "epb-" + Guid.NewGuid().ToString("N") + ".db");
-        private Process standIn, host;
+        private Process standIn, mailgun, host;
 
         public EpbwsFixture()
         {
@@ -41,6 +43,8 @@ namespace EpbTests
                 standIn = Start(Repo("stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe"), "--port 14330 --schema \""
                     + Repo("001_ClientService/src/Database/epb.sql") + "\" --db \"" + dbFile + "\"", "SQL Server stand-in listening on");
                 Sql(File.ReadAllText(Repo("tests/Shared/seed.sql")));
+                mailgun = Start(Repo("stubs/Mailgun/bin/Debug/net48/MailgunStandIn.exe"), "--port 8089 --key key-standin --mailbox \""
+                    + Mailbox + "\"", "Mailgun stand-in listening on");
                 host = Start(Repo("001_ClientService/host/bin/Debug/net48/ClientServiceHost.exe"), "", "epbws listening on");
             }
             catch
@@ -50,29 +54,38 @@ namespace EpbTests
             }
         }
 
-        public void Sql(string batch)
+        // The pairs alternate a parameter's name and its value.
+        public void Sql(string batch, params object[] nameValues)
         {
             using (var connection = new SqlConnection(ConnectionString))
-            using (var cmd = new SqlCommand(batch, connection))
+            using (var cmd = Command(batch, connection, nameValues))
             {
                 connection.Open();
                 cmd.ExecuteNonQuery();
             }
         }
 
-        public DataTable Query(string sql)
+        public DataTable Query(string sql, params object[] nameValues)
         {
             var table = new DataTable();
             using (var connection = new SqlConnection(ConnectionString))
-                new SqlDataAdapter(sql, connection).Fill(table);
+                new SqlDataAdapter(Command(sql, connection, nameValues)).Fill(table);
             return table;
+        }
+
+        private static SqlCommand Command(string sql, SqlConnection connection, object[] nameValues)
+        {
+            var cmd = new SqlCommand(sql, connection);
+            for (int i = 0; i < nameValues.Length; i += 2)
+                cmd.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1]);
+            return cmd;
         }
 
         public void Dispose()
         {
-            foreach (var p in new[] { host, standIn })
+            foreach (var p in new[] { host, mailgun, standIn })
                 try { p?.Kill(); p?.WaitForExit(5000); } catch { }
-            try { File.Delete(dbFile); File.Delete(SmsOutbox); } catch { }
+            try { File.Delete(dbFile); File.Delete(SmsOutbox); File.Delete(Mailbox); } catch { }
         }
 
         private Process Start(string exe, string args, string readyLine)
