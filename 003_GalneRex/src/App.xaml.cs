@@ -114,8 +114,11 @@ namespace GalneRex
             if (alert.MessageGuid.Equals("update_receiver"))
             {
                 ELogger.Log($"Processing update_receiver message");
-                var vm = NotifyIcon.DataContext as NotifyIconViewModel;
-                vm.OnProfileChange();
+                Current.Dispatcher.Invoke((Action)(() =>
+                {
+                    var vm = NotifyIcon.DataContext as NotifyIconViewModel;
+                    vm.OnProfileChange();
+                }));
                 return;
             }
 
@@ -135,6 +138,7 @@ namespace GalneRex
                 alert.AlertMsgSource = MessageSource.FromEmail;
                 AlertsListHelpers.UpdateAlertsListXml(alerts, alert);
                 this.Send(EventMessages.AlertsXmlFile_Updated); // the main window's grid rereads the list
+                AlertMessage = alert; // the view builds its first view model from it
                 AlertView alertView = new AlertView()
                 {
                     DataContext = new AlertViewViewModel(alert)
@@ -142,6 +146,7 @@ namespace GalneRex
                 var alertWindow = new Window()
                 {
                     Background = new SolidColorBrush(Color.FromArgb(255, 37, 37, 38)),
+                    Foreground = Brushes.WhiteSmoke,
                     Height = 500,
                     Width = 600,
                     Content = alertView,
