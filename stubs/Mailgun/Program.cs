@@ -1,8 +1,5 @@
-// Stand-in for Mailgun's messages API, which can't be reached here: an HttpListener on 127.0.0.1
-// that takes POST /v3/<domain>/messages with the form fields from, to, bcc (repeated), subject and
-// text, under basic auth user "api" and the key it was started with. A wrong or missing key gets
-// 401, a message without from or to gets 400; otherwise the message is appended to the mailbox file
-// and the answer is 200 with a JSON body holding a new message id.
+// Stand-in for Mailgun's messages API, which can't be reached here: POST /v3/<domain>/messages on
+// 127.0.0.1 (basic auth "api" and the key it was started with) appends the message to the mailbox file.
 // Usage: MailgunStandIn.exe --port 8089 --mailbox /tmp/mailbox.txt --key key-standin
 using System;
 using System.IO;
