@@ -15,11 +15,7 @@ namespace ClientService.Tests
     {
         private readonly EpbwsFixture fx;
 
-        public DatabaseJobsTests(EpbwsFixture fx)
-        {
-            this.fx = fx;
-            Environment.SetEnvironmentVariable("SMS_OUTBOX", fx.SmsOutbox);
-        }
+        public DatabaseJobsTests(EpbwsFixture fx) => this.fx = fx;
 
         // What act appends to the file: the SMS outbox, or the Mailgun stand-in's mailbox.
         internal static string Appended(string file, Action act)
