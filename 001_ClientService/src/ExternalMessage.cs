@@ -96,7 +96,8 @@ namespace ClientService
 
         /// <summary>
         /// The result reflects the last channel attempted. When email recipients exist, the email
-        /// outcome replaces the SMS outcome. When neither list is present, the result stays false.
+        /// outcome (true only when the mail API answers 200 OK) replaces the SMS outcome. When
+        /// neither list is present, the result stays false.
         /// </summary>
         public bool SendExternalMessage(AlertSender sender)
         {
@@ -168,8 +169,8 @@ namespace ClientService
                 {
                     // Recipients go out as bcc, so each person sees only the fixed alert address
                     // and not the other recipients.
-                    ExternalMessage.SendAPIMessage(panicemailmessage, sEmailMessage, sEmailSubject);
-                    epanicstatus = true;
+                    IRestResponse mailResponse = ExternalMessage.SendAPIMessage(panicemailmessage, sEmailMessage, sEmailSubject);
+                    epanicstatus = mailResponse != null && mailResponse.StatusCode == System.Net.HttpStatusCode.OK;
 
                 }
                 catch (Exception Ex)
@@ -362,7 +363,8 @@ namespace ClientService
 
         /// <summary>
         /// Posts one plain-text message to the Mailgun messages endpoint. Returns the raw response,
-        /// which may be an HTTP error, or null if building or executing the request throws.
+        /// which may be an HTTP error, or null if building or executing the request throws; that
+        /// error is logged through ErrHandler.
         /// </summary>
         public static IRestResponse SendAPIMessage(ExternalMessage.PanicMessage panicemailmessage, string Message, string Subject)
         {
@@ -400,7 +402,7 @@ namespace ClientService
             }
             catch (Exception ex3)
             {
-                ex3.Message.ToString();
+                new ErrHandler().ErrorCatch(typeof(ExternalMessage).ToString(), "epbws", "SendAPIMessage", ex3.Message, ex3.StackTrace);
 
                 return null;
             }

@@ -79,7 +79,7 @@ namespace ClientService
     public interface Iepbws
     {
         [OperationContract]
-        [WebInvoke(Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, UriTemplate = "UserData")]
+        [WebInvoke(Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, UriTemplate = "UserData?clientGUID={clientGUID}&machineGUID={machineGUID}")]
         List<NodeData> GetUserInfo(string clientGUID, string machineGUID);
 
         [OperationContract]

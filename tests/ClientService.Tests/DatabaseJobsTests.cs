@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.ServiceModel.Web;
 using EpbTests;
 using Xunit;
 
@@ -38,6 +41,38 @@ namespace ClientService.Tests
 
         private static AlertSender Sender(int buttonId, string userId = "1") =>
             new AlertSender { clientGuid = EpbwsFixture.ClientGuid, userId = userId, buttonId = buttonId.ToString() };
+
+        [Fact]
+        public void GetUserInfoAnswersAGetOfUserDataWithTheKeysInTheQuery()
+        {
+            var host = new WebServiceHost(typeof(epbws), new Uri("http://127.0.0.1:8090/"));
+            host.Open();
+            try
+            {
+                string json = new WebClient().DownloadString("http://127.0.0.1:8090/UserData?clientGUID=" + EpbwsFixture.ClientGuid + "&machineGUID=" + EpbwsFixture.MachineGuid1);
+                Assert.Contains("\"UserFirstName\":\"Ann\"", json);
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
+        public void AlertWhoseEmailTheMailApiRefusesIsNotReportedAsSent()
+        {
+            var key = typeof(ExternalMessage).GetField("mailgunKey", BindingFlags.NonPublic | BindingFlags.Static);
+            object configured = key.GetValue(null);
+            key.SetValue(null, "key-refused");
+            try
+            {
+                Assert.False(new ExternalMessage().SendExternalMessage(Sender(1)));
+            }
+            finally
+            {
+                key.SetValue(null, configured);
+            }
+        }
 
         [Fact]
         public void ResetPasswordEmailGoesToTheAddressWithTheLogin()
