@@ -23,11 +23,12 @@ namespace CommonConfiguration.Tests
         }
 
         [Fact]
-        public void ConnectionSettingGivesTheMessagingConnectionString()
+        public void ConnectionSettingGivesTheConnectionStringOfTheType()
         {
-            var setting = new CommonConfigurationService().ConnectionSetting("SQL");
+            var service = new CommonConfigurationService();
 
-            Assert.Equal(EpbwsFixture.MessagingConnectionString, setting.ConnectionString);
+            Assert.Equal(EpbwsFixture.MessagingConnectionString, service.ConnectionSetting("SQL").ConnectionString);
+            Assert.Equal(EpbwsFixture.ConnectionString, service.ConnectionSetting("connectionString").ConnectionString);
         }
 
         [Fact]

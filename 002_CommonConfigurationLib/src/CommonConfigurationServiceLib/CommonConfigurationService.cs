@@ -15,8 +15,7 @@ namespace CommonConfigurationServiceLib
         }
 
         /// <summary>
-        /// If the proxy constructor throws, the field stays null and every later call fails with
-        /// NullReferenceException.
+        /// If the proxy constructor throws, the exception is passed on to the caller.
         /// </summary>
         public CommonConfigurationService()
         {
@@ -27,12 +26,13 @@ namespace CommonConfigurationServiceLib
             catch (Exception ex)
             {
                 //do not handle exceptions, we are stuck if we cannot even get the database connection string
+                throw;
             }
         }
 
         public ConfigurationSetting ConnectionSetting(string connectionType)
         {
-            return renbetoWs.ConfigurationSettings("SQL");
+            return renbetoWs.ConfigurationSettings(connectionType);
         }
 
         public bool IsTopicExists(string strTopic)
