@@ -26,8 +26,9 @@ namespace PushTech.Tests
 
         private class Attempt : IReconnectionAttempt
         {
-            public void Start() { }
-            public void Abort() { }
+            public readonly List<string> Calls = new List<string>();
+            public void Start() => Calls.Add("Start");
+            public void Abort() => Calls.Add("Abort");
         }
 
         private static object Field(object owner, string name) =>
@@ -83,9 +84,12 @@ namespace PushTech.Tests
             var watch = new Stopwatch();
             foreach (int wait in new[] { 100, 200, 400 })
             {
+                var attempt = new Attempt();
                 watch.Restart();
-                await strategy.PerformReconnection(new Attempt());
+                await strategy.PerformReconnection(attempt);
                 Assert.InRange(watch.ElapsedMilliseconds, wait - 5, wait + wait / 2);
+                // Online, the attempt is started; offline, it is aborted.
+                Assert.Equal(new[] { PushTechBussinessEntity.IsInternetAvailable() ? "Start" : "Abort" }, attempt.Calls);
             }
             Assert.Equal(3, strategy.Retries);
 
@@ -95,6 +99,19 @@ namespace PushTech.Tests
             push.TriggerPushSessionTopicNoticiation(AlertEvent(Guid.NewGuid().ToString()));
 
             Assert.Equal(0, strategy.Retries);
+        }
+
+        [Fact]
+        public void SessionThatRecoversFromReconnectingIsKept()
+        {
+            var push = new PushTechBussinessEntity();
+            object session = Field(push, "_pushSessions");
+            var changeState = session.GetType().GetMethod("ChangeState", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            changeState.Invoke(session, new object[] { SessionState.RECOVERING_RECONNECT });
+            changeState.Invoke(session, new object[] { SessionState.CONNECTED_ACTIVE });
+
+            Assert.Same(session, Field(push, "_pushSessions"));
         }
 
         [Fact]

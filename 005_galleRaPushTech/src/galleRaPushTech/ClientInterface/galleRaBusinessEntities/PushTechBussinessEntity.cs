@@ -74,11 +74,11 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
                 reconnectionStrategy.Retries = 0;
             }
 
-            // Leaving RECOVERING_RECONNECT, whether recovered or not, opens a brand new session
-            // and overwrites the field; the previous session is not closed here.
-            if (e.OldState == SessionState.RECOVERING_RECONNECT)
+            // Leaving RECOVERING_RECONNECT without recovering opens a brand new session and
+            // overwrites the field; a recovered session is kept.
+            if (e.OldState == SessionState.RECOVERING_RECONNECT && e.NewState != SessionState.CONNECTED_ACTIVE)
             {
-                // session recovered - do any housekeeping
+                // session not recovered - open a new one
                 reconnectSession();
             }
         }
@@ -121,6 +121,10 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
             {
                 //do nothing
             }
+            finally
+            {
+                ping.Dispose();
+            }
 
             return result;
         }
@@ -157,6 +161,11 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
         {
             try
             {
+                if (_pushSessions == null)
+                {
+                    reconnectSession();
+                }
+
                 // The returned task is not awaited, so failures of the property update are not
                 // seen here.
                 _pushSessions.ClientControl.SetSessionPropertiesAsync(_pushSessions.SessionId, sesssionPropeties);
@@ -269,7 +278,7 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
                 string topicId = "gallera-" + galleRaEventEntity.clientGuid;
 
                 TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
-                // A new publisher is created for every event and is never shut down here.
+                // A new publisher is created for every event and shut down once it has published.
                 PublisherClient publisher = await PublisherClient.CreateAsync(topicName);
 
                 string message = JsonConvert.SerializeObject(galleRaEventEntity);
@@ -285,7 +294,14 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
                     }
                 };
 
-                await publisher.PublishAsync(pubsubMessage);
+                try
+                {
+                    await publisher.PublishAsync(pubsubMessage);
+                }
+                finally
+                {
+                    await publisher.ShutdownAsync(TimeSpan.FromSeconds(15));
+                }
             }
             catch (Exception)
             {
@@ -402,13 +418,14 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
                 // exponential backoff, starting at 0.1s
                 double backoff = 2;
                 // Waits 100 ms × 2^Retries capped at 60000 ms, e.g. retries 0,1,2 wait 100, 200,
-                // 400 ms; from 10 retries on it stays at 60 s. Thread.Sleep blocks the calling
-                // thread.
-                Thread.Sleep((int)Math.Min(Math.Pow(backoff, this.Retries++) * 100, maximumAttemptInterval));
-                if (IsInternetAvailable())
+                // 400 ms; from 10 retries on it stays at 60 s, awaited without blocking the
+                // calling thread.
+                await Task.Delay((int)Math.Min(Math.Pow(backoff, this.Retries++) * 100, maximumAttemptInterval));
+                if (!IsInternetAvailable())
                 {
                     // abort this reconnection attempt
                     reconnection.Abort();
+                    return;
                 }
                 // start another reconnection attempt
                 reconnection.Start();
