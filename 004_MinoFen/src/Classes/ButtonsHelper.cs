@@ -54,7 +54,15 @@ namespace MinoFen.Classes
             // result leaves the list and hotkeys empty.
             if (ButtonsResult.buttons.Length == 0) // Try again
             {
-                ButtonsResult = objProxy.GetUserData(true);
+                try
+                {
+                    ButtonsResult = objProxy.GetUserData(true);
+                }
+                catch (Exception ex)
+                {
+                    ELogger.Log("ButtonsHelper::GetUserData: " + ex.Message);
+                    return;
+                }
 
                 if (ButtonsResult == null)
                 {

@@ -27,7 +27,7 @@ namespace MinoFen.ViewModels
             theApp = (App)App.Current;
 
             // Without GlobalButtonsHelper the delegate stays null and GetPanicButtonsAction below
-            // throws NullReferenceException.
+            // loads no collection.
             if (theApp.GlobalButtonsHelper != null)
             {
                 GetPanicButtonsDelegate = theApp.GlobalButtonsHelper.GetPanicButtons;
@@ -163,7 +163,7 @@ namespace MinoFen.ViewModels
         public void GetPanicButtonsAction()
         {
 
-            PanicButtonsCol = GetPanicButtonsDelegate.Invoke();
+            PanicButtonsCol = GetPanicButtonsDelegate?.Invoke();
             // Enabled only after the collection has been assigned, since AddPanicButtonAction adds
             // to it.
             IsAddButtonActionEnabled = true;

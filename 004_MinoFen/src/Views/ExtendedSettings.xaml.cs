@@ -81,7 +81,7 @@ namespace MinoFen.Views
                 using (var currUserKey =
                     RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
-                    var registrationKey = currUserKey.OpenSubKey(_regPath);
+                    using (var registrationKey = currUserKey.OpenSubKey(_regPath))
                     if (registrationKey != null)
                     {
                         var regIdValue = registrationKey.GetValue("RegistrationID");
@@ -315,6 +315,7 @@ namespace MinoFen.Views
                 // loaded when it starts again in step 3.
                 proc.Kill();
                 proc.WaitForExit();
+                proc.Dispose();
             }
 
             // 2. Update the config files
@@ -402,7 +403,7 @@ namespace MinoFen.Views
                 // open does not block the read.
                 using (var streamReader1 = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite,
                     FileShare.ReadWrite))
-                using (var streamReader2 = new StreamReader(streamReader1, Encoding.Default))
+                using (var streamReader2 = new StreamReader(streamReader1, Encoding.UTF8))
                 {
                     xmlContent = streamReader2.ReadToEnd();
                 }
