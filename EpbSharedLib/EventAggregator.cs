@@ -45,6 +45,15 @@ namespace EventAggregator
             }
         }
 
+        /// <summary>Removes a handler that Subscribe added for that id.</summary>
+        public static void Unsubscribe(this object subscriber, int id, Action<EventMessage> handler)
+        {
+            lock (Handlers)
+            {
+                if (Handlers.TryGetValue(id, out var list)) list.Remove(handler);
+            }
+        }
+
         public static void Subscribe(this object subscriber, EventEnum id, Action<EventMessage> handler)
         {
             subscriber.Subscribe((int)id, handler);

@@ -69,11 +69,12 @@ namespace GalneRex
             }
 
 
-            objRabbits.Start(new string[] { "AlertSub" }, new string[] { queueName }); // This is the queue we are listening to.
-
             objSettings = komponisten.Container.Get<ISettings>();
 
             objProxy = komponisten.Container.Get<IDispatcherProxy>();
+
+            // Started once the settings and proxy that Consumer_RaiseAlert reads are set.
+            objRabbits.Start(new string[] { "AlertSub" }, new string[] { queueName }); // This is the queue we are listening to.
         }
 
         private void Consumer_RaiseAlert(Alert alert)
@@ -116,8 +117,9 @@ namespace GalneRex
                 ELogger.Log($"Processing update_receiver message");
                 Current.Dispatcher.Invoke((Action)(() =>
                 {
-                    var vm = NotifyIcon.DataContext as NotifyIconViewModel;
-                    vm.OnProfileChange();
+                    // Without a tray icon (before OnStartup sets it) there is no profile to refresh.
+                    var vm = NotifyIcon?.DataContext as NotifyIconViewModel;
+                    vm?.OnProfileChange();
                 }));
                 return;
             }

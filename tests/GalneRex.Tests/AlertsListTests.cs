@@ -37,6 +37,17 @@ namespace GalneRex.Tests
         }
 
         [Fact]
+        public void MalformedFileIsLeftUnchangedAndClosed()
+        {
+            File.WriteAllText(file, "<ArrayOfAlert>");
+
+            AlertsListHelpers.UpdateAlertsListXml(file, NewAlert("m1", new DateTime(2026, 1, 1)));
+
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal("<ArrayOfAlert>", new StreamReader(stream).ReadToEnd());
+        }
+
+        [Fact]
         public void ExistingListKeepsTheTenLatestWithTheNewOneFirst()
         {
             var start = new DateTime(2026, 1, 1);

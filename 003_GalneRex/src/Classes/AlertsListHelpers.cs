@@ -30,9 +30,8 @@ namespace GalneRex.Classes
                 if (File.Exists(alertsListDataFile))
                 {
                     var xmlsAlertsList = new XmlSerializer(typeof(Alert[]));
-                    var xmlAlerts = new StreamReader(alertsListDataFile);
-                    retVal = (Alert[])xmlsAlertsList.Deserialize(xmlAlerts);
-                    xmlAlerts.Close();
+                    using (var xmlAlerts = new StreamReader(alertsListDataFile))
+                        retVal = (Alert[])xmlsAlertsList.Deserialize(xmlAlerts);
                 }
 
                 // This branch covers a missing file and a file that deserializes to null. A new

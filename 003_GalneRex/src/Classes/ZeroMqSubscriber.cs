@@ -25,10 +25,11 @@ namespace GalneRex.Classes
         private Thread workerThread;
 
         /// <summary>
-        /// This flag is set when Stop is called during a profile update. It is cleared when
-        /// consumption restarts.
+        /// This flag is set when Stop is called during a profile update: the worker leaves its
+        /// retry loop, and a later Stop, which may come after Dispose, does nothing. It is cleared
+        /// when consumption restarts.
         /// </summary>
-        private bool exitSubscriptionUpdate;
+        private volatile bool exitSubscriptionUpdate;
 
         private bool exitApplication;
 
@@ -65,11 +66,17 @@ namespace GalneRex.Classes
         /// </summary>
         public void Stop()
         {
-            // While a profile update is running, Stop only sets a flag and returns without
-            // signalling the worker. Stop also does nothing when there is no App instance.
+            if (this.exitSubscriptionUpdate)
+            {
+                return;
+            }
+
+            // While a profile update is running, or when there is no App instance, Stop sets the
+            // flag and signals the worker without waiting for it.
             if (App.Current == null || ((App)App.Current).ProfileUpdateInprogress)
             {
                 this.exitSubscriptionUpdate = true;
+                this.stopEvent.Set();
                 return;
             }
 
@@ -217,9 +224,9 @@ namespace GalneRex.Classes
             var proxy = new DispatcherProxy();
             UserData usrData = proxy.GetUserDataNoCache();
 
-            // The retry loop ends when data arrives or Stop signals the event. WaitOne(0) only
-            // checks the event and does not block.
-            while (usrData == null && !this.stopEvent.WaitOne(0))
+            // The retry loop ends when data arrives or Stop sets the flag or signals the event.
+            // WaitOne(0) only checks the event and does not block.
+            while (usrData == null && !this.exitSubscriptionUpdate && !this.stopEvent.WaitOne(0))
             {
                 attempt++;
                 if (objSettings.VerboseLoggingOn) ELogger.Log($"[{attempt}] Waiting for network connection...");

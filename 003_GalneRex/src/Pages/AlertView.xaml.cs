@@ -23,11 +23,13 @@ namespace GalneRex.Pages
         }
 
         /// <summary>
-        /// Audio is also stopped when the window closes, not only through the button.
+        /// Audio is also stopped when the window closes, not only through the button, and the view
+        /// model stops reacting.
         /// </summary>
         public void WindowOnClosing(object sender, CancelEventArgs cancelEventArgs)
         {
             AlertViewViewModel.StopAlertAudio();
+            (DataContext as AlertViewViewModel)?.DoCleanup();
         }
 
     }

@@ -35,8 +35,12 @@ namespace GalneRex.ViewModels
     /// </summary>
     private static List<WaveOut> lstwaveOut = new List<WaveOut>();
     /// <summary>
-    /// Static so that the static StopAlertAudio can reach it. Each PlayAlertAudio call assigns a
-    /// new timer here.
+    /// The wav file read by each output in lstwaveOut, at the same index.
+    /// </summary>
+    private static List<WaveFileReader> lstwaveFile = new List<WaveFileReader>();
+    /// <summary>
+    /// Static so that the static StopAlertAudio can reach it. Each PlayAlertAudio call stops the
+    /// previous timer and assigns a new one here.
     /// </summary>
     private static DispatcherTimer stopAudioTimer = null;
 
@@ -83,6 +87,9 @@ namespace GalneRex.ViewModels
     private void HandleConfirmReceiptSuccess(EventMessage eventMessage)
     {
       AlertConfirmation alertConf = eventMessage.GetValue<AlertConfirmation>("Dispatch");
+      // A confirmation of another alert, or a view without an alert, is not this view's business.
+      if (ObjAlert == null || ObjAlert.MessageGuid != alertConf.MessageGuid)
+        return;
 
       // Set in memory first so the bound view shows it at once. The file update is started but not
       // awaited.
@@ -162,7 +169,9 @@ namespace GalneRex.ViewModels
       }
       catch (Exception exmsg)
       {
-        ModernDialog.ShowMessage(exmsg.Message, FirstFloor.ModernUI.Resources.NavigationFailed, MessageBoxButton.OK);
+        // This runs inside Task.Run, so the dialog is shown on the UI thread.
+        Application.Current.Dispatcher.Invoke(() =>
+          ModernDialog.ShowMessage(exmsg.Message, FirstFloor.ModernUI.Resources.NavigationFailed, MessageBoxButton.OK));
         return;
       }
     }
@@ -229,8 +238,18 @@ namespace GalneRex.ViewModels
       DoCleanup();
     }
 
-    private void DoCleanup()
+    /// <summary>
+    /// This view is done: it stops reacting to the main window and to the aggregator's messages.
+    /// </summary>
+    internal void DoCleanup()
     {
+      if (Application.Current.MainWindow is MainWindow mnWindow)
+      {
+        mnWindow.Closed -= MnWindowClosed;
+        mnWindow.RequestBringIntoView -= MnWindowRequestBringIntoView;
+      }
+      this.Unsubscribe(EventMessages.ConfirmReceipt_Success, HandleConfirmReceiptSuccess);
+      this.Unsubscribe(EventMessages.ShowAlertMessage, HandleShowAlertMessage);
     }
 
     private void ShowAlert(EpbSharedLib.Entities.Alert msg)
@@ -331,6 +350,8 @@ namespace GalneRex.ViewModels
           var waveOut = new WaveOut();
           waveOut.Init(loop);
 
+          // A timer left by an earlier alert is stopped before it is replaced.
+          stopAudioTimer?.Stop();
           stopAudioTimer = new DispatcherTimer();
           stopAudioTimer.Tick += new EventHandler(OnTimedEvent); // Everytime timer ticks, OnTimedEvent will be called
           stopAudioTimer.Interval = new TimeSpan(0, 3, 0);
@@ -339,6 +360,7 @@ namespace GalneRex.ViewModels
           waveOut.Play();
           // Kept in the shared list so StopAlertAudio can stop and dispose it later.
           lstwaveOut.Add(waveOut);
+          lstwaveFile.Add(waveFile);
         }
       }
       catch (Exception ex)
@@ -349,8 +371,8 @@ namespace GalneRex.ViewModels
     }
 
     /// <summary>
-    /// The finally block still runs if stopping the timer throws. Only the front output is stopped,
-    /// disposed and removed, and only when it is playing.
+    /// The finally block still runs if stopping the timer throws. Only the front output and its wav
+    /// file are stopped, disposed and removed, and only when it is playing.
     /// </summary>
     public static void StopAlertAudio()
     {
@@ -371,6 +393,8 @@ namespace GalneRex.ViewModels
               lstwaveOut[0].Stop();
               lstwaveOut[0].Dispose();
               lstwaveOut.RemoveAt(0);
+              lstwaveFile[0].Dispose();
+              lstwaveFile.RemoveAt(0);
             }
           }
         }

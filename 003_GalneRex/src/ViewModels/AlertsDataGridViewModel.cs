@@ -97,8 +97,7 @@ namespace GalneRex.ViewModels
     }
 
     /// <summary>
-    /// Fields not copied here, such as SenderId and AlertGuid, keep their defaults in the grid row
-    /// and in any alert reopened from it.
+    /// Fields not copied here keep their defaults in the grid row and in any alert reopened from it.
     /// </summary>
     private Models.Alert SetAlertProperties(EpbSharedLib.Entities.Alert a)
     {
@@ -119,6 +118,8 @@ namespace GalneRex.ViewModels
       alert.SenderEmail = a.SenderEmail;
       alert.SeverityLevel = a.SeverityLevel;
       alert.MessageGuid = a.MessageGuid;
+      alert.SenderId = a.SenderId;
+      alert.AlertGuid = a.AlertGuid;
 
       return alert;
     }

@@ -362,6 +362,8 @@ namespace GalneRex.ViewModels
 
         public void StartConsuming()
         {
+            // A restart after Stop waits for the user data again.
+            Stopping = false;
             buttonIDs = GetButtonIds();
             if (objSettings.VerboseLoggingOn) ELogger.Log("\r\n\r\nStarting consumer thread...\nUsing button Id's: " + buttonIDs);
             Consume();
@@ -385,9 +387,9 @@ namespace GalneRex.ViewModels
 
         /// <summary>
         /// If the first fresh read has user data with empty ButtonIDs, the loop is skipped and an
-        /// empty string is returned. With no user data, it polls every 3 s. Every 10th attempt,
-        /// about 30 s in, it goes through the cached path and then leaves the loop with whatever
-        /// that returns, possibly empty.
+        /// empty string is returned. With no user data, it polls every 3 s until user data arrives
+        /// and returns its ButtonIDs. Every 10th attempt, about 30 s in, it goes through the cached
+        /// path and then leaves the loop with whatever that returns, possibly empty.
         /// </summary>
         private string GetButtonIds()
         {
@@ -429,7 +431,7 @@ namespace GalneRex.ViewModels
                     }
                 }
             }
-            return response;
+            return userInfo?.ButtonIDs ?? response;
         }
 
         /// <summary>
