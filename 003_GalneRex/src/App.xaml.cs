@@ -47,12 +47,12 @@ namespace GalneRex
         private App()
         {
 
-            var komponisten = new IocBootstrapper();
-            komponisten.Initialize();
+            var bootstrapper = new IocBootstrapper();
+            bootstrapper.Initialize();
 
-            var objRabbits = komponisten.Container.Get<IMQConsumer>();
-            objRabbits.RaiseAlert += Consumer_RaiseAlert;
-            this.Subscribe(10009, e => objRabbits.Dispose()); // exit stops the consumer that listens
+            var consumer = bootstrapper.Container.Get<IMQConsumer>();
+            consumer.RaiseAlert += Consumer_RaiseAlert;
+            this.Subscribe((int)EventTypes.ExitApplication, e => consumer.Dispose()); // exit stops the consumer that listens
             var receiverSettings = new MachineSettings();
             // Each machine listens on its own queue, named from its MachineGuid plus the
             // "_Reciever" suffix.
@@ -69,12 +69,12 @@ namespace GalneRex
             }
 
 
-            objSettings = komponisten.Container.Get<ISettings>();
+            objSettings = bootstrapper.Container.Get<ISettings>();
 
-            objProxy = komponisten.Container.Get<IDispatcherProxy>();
+            objProxy = bootstrapper.Container.Get<IDispatcherProxy>();
 
             // Started once the settings and proxy that Consumer_RaiseAlert reads are set.
-            objRabbits.Start(new string[] { "AlertSub" }, new string[] { queueName }); // This is the queue we are listening to.
+            consumer.Start(new string[] { "AlertSub" }, new string[] { queueName }); // This is the queue we are listening to.
         }
 
         private void Consumer_RaiseAlert(Alert alert)
@@ -115,19 +115,19 @@ namespace GalneRex
             if (alert.MessageGuid.Equals("update_receiver"))
             {
                 ELogger.Log($"Processing update_receiver message");
-                Current.Dispatcher.Invoke((Action)(() =>
+                Current.Dispatcher.Invoke(() =>
                 {
                     // Without a tray icon (before OnStartup sets it) there is no profile to refresh.
                     var vm = NotifyIcon?.DataContext as NotifyIconViewModel;
                     vm?.OnProfileChange();
-                }));
+                });
                 return;
             }
 
             ELogger.Log($"Displaying alert window - AlertId: {alert.AlertId}, Title: {alert.AlertTitle}");
             /// Show the alert window.
 
-            Current.Dispatcher.Invoke((Action)(() =>
+            Current.Dispatcher.Invoke(() =>
             {
                 AlertAudioEnabled = true;
                 // The list sits under CommonApplicationData, so every user of this machine shares
@@ -159,7 +159,7 @@ namespace GalneRex
                 alertWindow.Closing += alertView.WindowOnClosing;
                 alertWindow.Show();
                 ELogger.Log($"Alert window displayed successfully - AlertId: {alert.AlertId}");
-            }));
+            });
         }
 
         protected override async void OnStartup(StartupEventArgs e)
@@ -181,7 +181,7 @@ namespace GalneRex
             }
 
 
-            this.Subscribe(10009, HandleApplicationShutdown);
+            this.Subscribe((int)EventTypes.ExitApplication, HandleApplicationShutdown);
 
             NotifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
             NotifyIcon.DataContext = new NotifyIconViewModel(objSettings, objProxy);
@@ -189,7 +189,7 @@ namespace GalneRex
 
             viewModel = new MainWindowViewModel();
 
-            this.Subscribe(10002, HandleShowAlertMessage);
+            this.Subscribe((int)EventTypes.ProcessNewAlert, HandleShowAlertMessage);
             
             // Initialize SignalR connection to receive alerts
             ELogger.Log($"🔌 Initializing SignalR connection...");

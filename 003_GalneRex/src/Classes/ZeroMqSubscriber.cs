@@ -5,6 +5,7 @@ namespace GalneRex.Classes
     using System.Threading.Tasks;
 
     using EpbSharedLib.DispatcherSrvc;
+    using EpbSharedLib.Enums;
     using EpbSharedLib.SharedClasses;
 
     using EventAggregator;
@@ -14,9 +15,9 @@ namespace GalneRex.Classes
     /// </summary>
     public sealed class ZeroMqSubscriber : IDisposable
     {
-        private const int ConfirmReceiptEvent = 10007;
+        private const int ConfirmReceiptEvent = (int)EventTypes.SendConfirmReceipt;
 
-        private const int AppShutdownEvent = 10009;
+        private const int AppShutdownEvent = (int)EventTypes.ExitApplication;
 
         private static ISettings objSettings;
 

@@ -200,7 +200,7 @@ namespace GalneRex.ViewModels
 
       //notify other components
       this.Send(EventMessages.Alert_AcknowledgmentSent,
-                    new KeyValuePair<string, object>("Dispatch", (object)ObjAlert));
+                    new KeyValuePair<string, object>("Dispatch", ObjAlert));
 
       //send acknowledgement to sender
       var apiService = new ApiService();

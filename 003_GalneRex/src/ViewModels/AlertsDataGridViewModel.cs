@@ -154,7 +154,7 @@ namespace GalneRex.ViewModels
       ((App)Application.Current).AlertMessage = alert; //assign current alert message
       // MainWindowViewModel sees the MessageDataGrid source and loads AlertView directly.
       this.Send(EventMessages.DisplayAlert_Success,
-                 new KeyValuePair<string, object>("Dispatch", (object)((App)Application.Current).AlertMessage));
+                 new KeyValuePair<string, object>("Dispatch", ((App)Application.Current).AlertMessage));
     }
   }
 }

@@ -64,7 +64,7 @@ namespace GalneRex.ViewModels
         mostRecentDateTime = DateTime.Now;  //record the arrival time of the most-recently received alert message from pbserver
         // Sent before navigating, so existing alert views switch back to the grid first.
         this.Send(EventMessages.ShowAlertMessage,
-                       new KeyValuePair<string, object>("Dispatch", (object)((App)Application.Current).AlertMessage));
+                       new KeyValuePair<string, object>("Dispatch", ((App)Application.Current).AlertMessage));
 
         // With alerts at 0 s and 3 s, the second only refreshes the grid. With alerts at 0 s and 8
         // s, both open AlertView.

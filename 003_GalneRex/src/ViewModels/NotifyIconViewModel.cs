@@ -526,8 +526,7 @@ namespace GalneRex.ViewModels
         /// </summary>
         public void ShowMainWindow()
         {
-            var temp = Application.Current.MainWindow;
-            if (temp == null)
+            if (Application.Current.MainWindow == null)
             {
                 Application.Current.MainWindow = new MainWindow();
             }
