@@ -54,15 +54,12 @@ namespace EpbSharedLib.Enums
     public static class SharedCommands
     {
         /// <summary>
-        /// The alert view's commands; SaveMemoCommandClicked and ConfirmCommandClicked are the
-        /// names the command processor reads for Update and ConfirmReceipt.
+        /// The alert view's commands: save the memo, confirm receipt.
         /// </summary>
         public enum AlertView
         {
             Update,
-            ConfirmReceipt,
-            SaveMemoCommandClicked = Update,
-            ConfirmCommandClicked = ConfirmReceipt
+            ConfirmReceipt
         }
 
         public enum TrayIcon

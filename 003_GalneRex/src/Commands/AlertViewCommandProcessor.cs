@@ -41,7 +41,7 @@ namespace GalneRex.Commands
             {
                 switch (commandAction)
                 {
-                    case SharedCommands.AlertView.SaveMemoCommandClicked:
+                    case SharedCommands.AlertView.Update:
                         // Saving is enabled only for a non-empty memo that differs from the
                         // original.
                         if (string.IsNullOrEmpty(viewModel.ObjAlert.AlertMemo) ||
@@ -50,7 +50,7 @@ namespace GalneRex.Commands
                             response = false;
                         }
                         break;
-                    case SharedCommands.AlertView.ConfirmCommandClicked:
+                    case SharedCommands.AlertView.ConfirmReceipt:
                         // Has the confirmation time passed
                         // or has the alerts been confirmed by someone else?
                         var start = viewModel.ObjAlert.AlertDateTime;
@@ -76,10 +76,10 @@ namespace GalneRex.Commands
         {
             switch (commandAction)
             {
-                case SharedCommands.AlertView.SaveMemoCommandClicked:
+                case SharedCommands.AlertView.Update:
                     viewModel.UpdateMemo();
                     break;
-                case SharedCommands.AlertView.ConfirmCommandClicked:
+                case SharedCommands.AlertView.ConfirmReceipt:
                     viewModel.ConfirmReceipt();
                     break;
             }
