@@ -35,9 +35,9 @@ namespace MinoFen
                 return;
             }
 
-            var komponisten = new IocBootstrapper();
-            komponisten.Initialize();
-            Container = komponisten.Container;
+            var bootstrapper = new IocBootstrapper();
+            bootstrapper.Initialize();
+            Container = bootstrapper.Container;
 
             GlobalButtonsHelper = new ButtonsHelper();
             GlobalButtonsHelper.RefreshButtons();

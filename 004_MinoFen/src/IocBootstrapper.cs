@@ -48,12 +48,8 @@ namespace MinoFen
             Container = new StandardKernel();
 
             ELogger.Log($"Binding container types.");
-            IMQConsumer objOrigConsumer = null;
-            IMQPublisher objPublisher = null;
-            {
-                objOrigConsumer = SqlConsumer.Create("Client");                
-                objPublisher = new SqlPublisher(dispProxy);
-            }
+            IMQConsumer objOrigConsumer = SqlConsumer.Create("Client");
+            IMQPublisher objPublisher = new SqlPublisher(dispProxy);
 
             // The publisher and consumer are bound as constants, so every resolve returns the same
             // instances. ISettings and IDispatcherProxy get a new instance each time.

@@ -20,7 +20,7 @@ namespace MinoFen.ViewModels
         public TalviZasViewModel()
         {
             MouseEnterPanicButtonsCommand = new TalviZasCommand(this, Enums.Commands.PanicButtons.MouseEnter);
-            MouseLeavtalviZasCommand = new TalviZasCommand(this, Enums.Commands.PanicButtons.MouseLeave);
+            MouseLeavePanicButtonsCommand = new TalviZasCommand(this, Enums.Commands.PanicButtons.MouseLeave);
             UCUnloadedCommand = new TalviZasCommand(this, Enums.Commands.PanicButtons.Unloaded);
             UCLoadedCommand = new TalviZasCommand(this, Enums.Commands.PanicButtons.Loaded);
 
@@ -67,7 +67,7 @@ namespace MinoFen.ViewModels
             private set;
         }
 
-        public ICommand MouseLeavtalviZasCommand
+        public ICommand MouseLeavePanicButtonsCommand
         {
             get; 
             private set;

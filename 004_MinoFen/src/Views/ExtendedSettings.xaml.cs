@@ -78,10 +78,10 @@ namespace MinoFen.Views
             try
             {
                 // read existing value from registry
-                using (var currUserKey =
+                using (var localMachineKey =
                     RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
-                    using (var registrationKey = currUserKey.OpenSubKey(_regPath))
+                    using (var registrationKey = localMachineKey.OpenSubKey(_regPath))
                     if (registrationKey != null)
                     {
                         var regIdValue = registrationKey.GetValue("RegistrationID");
@@ -153,9 +153,9 @@ namespace MinoFen.Views
                 {
                     using (var hive =
                         RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                    using (var currUserKey = hive.OpenSubKey(_regPath))
+                    using (var registrationKey = hive.OpenSubKey(_regPath))
                     {
-                        var rawMachineGuid = currUserKey?.GetValue("MachineID");
+                        var rawMachineGuid = registrationKey?.GetValue("MachineID");
                         if (rawMachineGuid != null)
                         {
                             // if invalid, just stays empty and we'll generate below
@@ -401,31 +401,30 @@ namespace MinoFen.Views
                 string xmlContent = null;
                 // The file is read with ReadWrite sharing, so another process holding the file
                 // open does not block the read.
-                using (var streamReader1 = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite,
+                using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite,
                     FileShare.ReadWrite))
-                using (var streamReader2 = new StreamReader(streamReader1, Encoding.UTF8))
+                using (var streamReader = new StreamReader(fileStream, Encoding.UTF8))
                 {
-                    xmlContent = streamReader2.ReadToEnd();
+                    xmlContent = streamReader.ReadToEnd();
                 }
 
                 // PreserveWhitespace keeps the existing layout when the file is written back.
-                var STRING_XMLDOC = new System.Xml.XmlDocument {PreserveWhitespace = true};
-                STRING_XMLDOC.LoadXml(xmlContent);
+                var configDoc = new System.Xml.XmlDocument {PreserveWhitespace = true};
+                configDoc.LoadXml(xmlContent);
 
-                var clientEl = STRING_XMLDOC.SelectSingleNode(ClientGuid) as System.Xml.XmlElement;
-                var machineEl = STRING_XMLDOC.SelectSingleNode(MachineGuid) as System.Xml.XmlElement;
+                var clientEl = configDoc.SelectSingleNode(ClientGuid) as System.Xml.XmlElement;
+                var machineEl = configDoc.SelectSingleNode(MachineGuid) as System.Xml.XmlElement;
 
                 if (clientEl != null)
                     clientEl.Attributes["value"].Value = deviceId;
                 if (machineEl != null)
                     machineEl.Attributes["value"].Value = machineId;
 
-                // The file is written back as UTF-8, even though it was read with the system
-                // default encoding.
+                // The file is written back as UTF-8, the encoding it was read with.
                 using (var xmlTextWriter = new System.Xml.XmlTextWriter(filePath, Encoding.UTF8))
                 {
                     xmlTextWriter.Formatting = System.Xml.Formatting.Indented;
-                    STRING_XMLDOC.Save(xmlTextWriter);
+                    configDoc.Save(xmlTextWriter);
                     xmlTextWriter.Close();
                 }
             }

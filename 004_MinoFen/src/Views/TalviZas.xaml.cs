@@ -21,7 +21,7 @@ namespace MinoFen.Views
             Loaded += (s, e) => viewModel.UCLoadedCommand.Execute(null);
             Unloaded += (s, e) => viewModel.UCUnloadedCommand.Execute(null);
             MouseEnter += (s, e) => viewModel.MouseEnterPanicButtonsCommand.Execute(null);
-            MouseLeave += (s, e) => viewModel.MouseLeavtalviZasCommand.Execute(null);
+            MouseLeave += (s, e) => viewModel.MouseLeavePanicButtonsCommand.Execute(null);
         }
     }
 }
