@@ -57,11 +57,7 @@ public class DataClass
         {
             cmd.Connection = connection;
             connection.Open();
-            DataTable ds = new DataTable();
-            SqlDataAdapter da = new SqlDataAdapter();
             cmd.CommandType = CommandType.Text;
-            cmd.Connection = connection;
-            da.SelectCommand = cmd;
             cmd.ExecuteNonQuery();
             bSuccess = true;
         }
@@ -103,7 +99,6 @@ public class DataClass
             cmd.Parameters.AddWithValue("@Department", sdepartment);
             cmd.Parameters.AddWithValue("@UserGroup", susergroup);
             cmd.Parameters.AddWithValue("@Button", sbutton);
-            SqlDataAdapter da = new SqlDataAdapter(cmd);
             cmd.ExecuteNonQuery();
         }
     }
@@ -127,7 +122,6 @@ public class DataClass
             cmd.Parameters.AddWithValue("@Department", sDepartment);
             cmd.Parameters.AddWithValue("@UserGroup", sUserGroup);
             cmd.Parameters.AddWithValue("@Button", sButton);
-            SqlDataAdapter da = new SqlDataAdapter(cmd);
             cmd.ExecuteNonQuery();
         }
     }
@@ -145,7 +139,6 @@ public class DataClass
                 cmd.CommandType = CommandType.Text;
                 cmd.Connection = connection;
                 connection.Open();
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
                 cmd.ExecuteNonQuery();
                 connection.Close();
                 bSuccess = true;
@@ -226,11 +219,7 @@ public class DataClass
         {
             cmd.Connection = connection;
             connection.Open();
-            DataTable ds = new DataTable();
-            SqlDataAdapter da = new SqlDataAdapter();
             cmd.CommandType = CommandType.Text;
-            cmd.Connection = connection;
-            da.SelectCommand = cmd;
             cmd.ExecuteNonQuery();
             bSuccess = true;
         }

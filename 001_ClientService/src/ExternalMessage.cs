@@ -35,7 +35,6 @@ namespace ClientService
 
         public void galleRaAdminAlert(string clientGuid) 
         {
-            ConfigurationManager.AppSettings.Get("SentFromNumber");
             var adminNumber1 = ConfigurationManager.AppSettings.Get("AdminNumber1");
             var adminNumber2 = ConfigurationManager.AppSettings.Get("AdminNumber2");
             var adminNumber3 = ConfigurationManager.AppSettings.Get("AdminNumber3");
@@ -173,9 +172,8 @@ namespace ClientService
                     epanicstatus = mailResponse != null && mailResponse.StatusCode == System.Net.HttpStatusCode.OK;
 
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
-                    string tmpErrString = Ex.Message.ToString();
                     epanicstatus = false;
                 }
 
@@ -372,11 +370,11 @@ namespace ClientService
             try
             {
 
-                RestClient mailugclient = new RestClient();
-                mailugclient.BaseUrl = new Uri(mailgunUrl);
+                RestClient mailgunClient = new RestClient();
+                mailgunClient.BaseUrl = new Uri(mailgunUrl);
                 // Mailgun uses basic auth with the literal user name "api" and the private key as
                 // the password.
-                mailugclient.Authenticator = new HttpBasicAuthenticator("api", mailgunKey);
+                mailgunClient.Authenticator = new HttpBasicAuthenticator("api", mailgunKey);
                 RestRequest request = new RestRequest();
                 // This fills the {domain} placeholder in the resource below, so the configured
                 // domain picks which Mailgun domain sends the mail.
@@ -398,7 +396,7 @@ namespace ClientService
                 // endpoint reads.
                 request.Method = Method.POST;
 
-                return mailugclient.Execute(request);
+                return mailgunClient.Execute(request);
             }
             catch (Exception ex3)
             {
