@@ -11,7 +11,7 @@ namespace galleRaPushTech.ClientInterface.Interface
         void CreatePushSessionTopic();
         void SetSessionTopic(string ClientGuid);
         void TriggerPushSessionTopicNoticiation(galleRaEventEntity galleRaEventEntity);
-        void setSessionProperties(Dictionary<string, string> sesssionPropeties);
+        void setSessionProperties(Dictionary<string, string> sessionProperties);
         void ClosePushSessionTopic(out bool isclientclosed);
     }
 

@@ -157,7 +157,7 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
             }
         }
 
-        public void setSessionProperties(Dictionary<string, string> sesssionPropeties)
+        public void setSessionProperties(Dictionary<string, string> sessionProperties)
         {
             try
             {
@@ -168,7 +168,7 @@ namespace galleRaPushTech.ClientInterface.galleRaBusinessEntities
 
                 // The returned task is not awaited, so failures of the property update are not
                 // seen here.
-                _pushSessions.ClientControl.SetSessionPropertiesAsync(_pushSessions.SessionId, sesssionPropeties);
+                _pushSessions.ClientControl.SetSessionPropertiesAsync(_pushSessions.SessionId, sessionProperties);
             }
             catch (Exception)
             {
