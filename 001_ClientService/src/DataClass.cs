@@ -237,7 +237,7 @@ namespace ClientService
     {
         private DataClass dc = new DataClass();
         public void ErrorCatch(string sApp, string sUser, string sCategory, 
-                                    string sMessageInto, string sMessageDetail)
+                                    string sMessageIntro, string sMessageDetail)
         {
             try
             {
@@ -257,7 +257,7 @@ namespace ClientService
                     cmd.Parameters.Add("@Category", SqlDbType.NVarChar, 50).Value = sCategory;
                     // Text over 500 characters in the intro, or over the sizes above, is cut to
                     // the declared parameter size when sent.
-                    cmd.Parameters.Add("@MessageIntro", SqlDbType.NVarChar, 500).Value = sMessageInto;
+                    cmd.Parameters.Add("@MessageIntro", SqlDbType.NVarChar, 500).Value = sMessageIntro;
                     cmd.Parameters.Add("@MessageDetails", SqlDbType.NVarChar).Value = sMessageDetail;
                     cmd.ExecuteNonQuery();
                     
