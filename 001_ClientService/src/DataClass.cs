@@ -149,7 +149,7 @@ public class DataClass
             // A failed command is logged through the activity log, not the error log, and the
             // method reports it by returning false rather than throwing.
             ClientService.LogHandler lh = new ClientService.LogHandler();
-            lh.LogActivity("epbws", "Iepbws", "ExecSql", e.Message.ToString());
+            lh.LogActivity("epbws", "Iepbws", "ExecSql", e.Message);
         }
         return bSuccess;
     }
@@ -265,9 +265,8 @@ namespace ClientService
             }
             catch (Exception e)
             {
-                //writ to to a text log file because the database failed.
-                string sMsg = e.Message.ToString();
-                ErrorWrite(sMsg);
+                // write to a text log file because the database failed.
+                ErrorWrite(e.Message);
             }
         }
 
@@ -347,9 +346,8 @@ namespace ClientService
             }
             catch (Exception e)
             {
-                //writ to to a text log file because the database failed.
-                string sMsg = e.Message.ToString();
-                ErrorWrite(sMsg);
+                // write to a text log file because the database failed.
+                ErrorWrite(e.Message);
             }
         }
 
@@ -416,8 +414,7 @@ namespace ClientService
         }
         catch (Exception e)
         {
-            string sMsg = e.Message.ToString();
-            ErrorWrite(sMsg);
+            ErrorWrite(e.Message);
         }
 
         }
@@ -461,8 +458,7 @@ namespace ClientService
             }
             catch (Exception e)
             {
-                string sMsg = e.Message.ToString();
-                ErrorWrite(sMsg);
+                ErrorWrite(e.Message);
             }
         }
     }

@@ -85,7 +85,7 @@ namespace ClientService
 
                 // The logged method name is taken by reflection, so it stays correct if the method
                 // is renamed.
-                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name.ToString();
+                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
                 eh.ErrorCatch(this.ToString(), "epbws", methodName, ex1.Message, ex1.StackTrace);
             }
 
@@ -142,7 +142,7 @@ namespace ClientService
 
                     // Logged under the same "epbws" tag as the other handlers, so all send
                     // failures can be found together.
-                    string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name.ToString();
+                    string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
                     eh.ErrorCatch(this.ToString(), "epbws", methodName, ex2.Message, ex2.StackTrace);
 
                     epanicstatus = false;
@@ -252,7 +252,7 @@ namespace ClientService
 
                 ErrHandler eh = new ErrHandler();
 
-                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name.ToString();
+                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
                 eh.ErrorCatch(this.ToString(), "epbws", methodName, ex3.Message, ex3.StackTrace);
 
                 // Null tells the caller to skip email for this alert. The failure has already been
@@ -318,7 +318,7 @@ namespace ClientService
 
                 ErrHandler eh = new ErrHandler();
 
-                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name.ToString();
+                string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
                 eh.ErrorCatch(this.ToString(), "epbws", methodName, ex4.Message, ex4.StackTrace);
 
                 // Null tells the caller to skip SMS for this alert. The failure has already been
