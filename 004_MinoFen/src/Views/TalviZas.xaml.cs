@@ -16,8 +16,8 @@ namespace MinoFen.Views
         public TalviZas()
         {
             InitializeComponent();
-            DataContext = new TalviZasViewModel();
-            var viewModel = (TalviZasViewModel)DataContext;
+            var viewModel = new TalviZasViewModel();
+            DataContext = viewModel;
             Loaded += (s, e) => viewModel.UCLoadedCommand.Execute(null);
             Unloaded += (s, e) => viewModel.UCUnloadedCommand.Execute(null);
             MouseEnter += (s, e) => viewModel.MouseEnterPanicButtonsCommand.Execute(null);
