@@ -25,9 +25,9 @@ namespace MinoFen
 
             // The path is built before base.Commit runs, so the client starts only after the
             // commit itself succeeds.
-            var receivingappPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "minoFen.exe");
+            var clientAppPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "minoFen.exe");
             base.Commit(savedState);
-            Process.Start(receivingappPath);
+            Process.Start(clientAppPath);
         }
 
         protected override void Dispose(bool disposing)
